@@ -20,6 +20,13 @@ namespace LighthouseShared
 		void SaveSettings();
 	}
 	
+	/// <summary>
+	/// Marks a plug-in that is neither a client nor the command parser; the host loads these last.
+	/// </summary>
+	public interface IGeneralPlugin
+	{
+	}
+	
 	public interface IPluginHost 
 	{
 		IClientPlugin ClientCCOM{ get; }
@@ -49,6 +56,7 @@ namespace LighthouseShared
 		void SendBan(string screenname);
 		void SendUnban(string screenname);
 		void SendKick(string screenname);
+		void SendClose();
 		/// <summary>
 		/// Returns the ICommandInfo that UnregisterCommand later needs, so callers must store it.
 		/// </summary>
@@ -153,6 +161,12 @@ namespace LighthouseShared
 		bool Here { get; }
 		bool Banned { get; }
 		string BannedBy { get; }
+		bool LOp { get; }
+		string LOppedBy { get; }
+		bool LImmune { get; }
+		string LImmunedBy { get; }
+		bool LBanned { get; }
+		string LBannedBy { get; }
 		ICollection<ICommandInfo> Permissions { get; }
 	}
 	

@@ -9,7 +9,7 @@ using SimpleAutoban;
 
 namespace Uccom3ishParser
 {
-    public class SimpleCCOM : ICCOMPlugin
+    public class SimpleCCOM : ICCOMPlugin, IPlugin
     {
         private double m_UserPause = 1;
         public string Yodle = "chatguest";
