@@ -30,7 +30,7 @@ namespace Oscar5Plugin
         internal bool m_BanTimer_Enabled = false;
         internal bool m_UnbanTimer_Enabled = false;
 
-        internal Oscar5 m_Oscar5;
+        internal Plugin m_Oscar5;
 
         internal string m_Name;
         internal ushort m_Exchange;
@@ -42,11 +42,11 @@ namespace Oscar5Plugin
         internal ushort m_Instance;
         internal string m_Owner;
         /// <summary>
-        /// Stays false until code outside this class sets it.
+        /// Set by the client when the room's owner is its own screen name.
         /// </summary>
         internal bool m_OwnershipAquired = false;
 
-        public ChatInfo(Oscar5 @oscar5, string name, ushort exchange)
+        public ChatInfo(Plugin @oscar5, string name, ushort exchange)
         {
             m_Name = name;
             m_Exchange = exchange;

@@ -13,12 +13,15 @@ namespace Oscar5Plugin
         Dictionary<uint, ChatInfo> m_ChatNavCreateRequests;
         Dictionary<uint, ChatInfo> m_ChatNavRedirectRequests;
         Dictionary<FLAPSocket, ChatInfo> m_ChatSockets;
-        Dictionary<uint, string> m_PendingBans, m_PendingUnbans;
+        Dictionary<uint, string> m_PendingBans, m_PendingUnbans, m_PendingKicks;
 
         string m_ScreenName, m_FormattedScreenName, m_Password;
         int m_BOSPort;
         uint m_LastFNACID;
         bool m_SignedOn;
+        string m_Server;
+        int m_Port;
+        FileStream m_SettingsFile;
 
         Dictionary<string, byte[]> m_Cookies;
 
@@ -60,6 +63,11 @@ namespace Oscar5Plugin
             get { return m_ScreenName; }
         }
 
+        public void SignOn(string screenname, string password)
+        {
+            SignOn(screenname, password, m_Server, m_Port);
+        }
+
         public void SignOn(string screenname, string password, string host, int port)
         {
             m_Cookies = new Dictionary<string, byte[]>();
@@ -69,6 +77,7 @@ namespace Oscar5Plugin
             m_ChatSockets = new Dictionary<FLAPSocket, ChatInfo>();
             m_PendingBans = new Dictionary<uint, string>();
             m_PendingUnbans = new Dictionary<uint, string>();
+            m_PendingKicks = new Dictionary<uint, string>();
 
             m_ScreenName = screenname.ToLower().Replace(" ", "");
             m_Password = password;
@@ -76,7 +85,7 @@ namespace Oscar5Plugin
             if (m_AuthSocket != null)
                 m_AuthSocket.Close();
 
-            OnStatusUpdate("Connecting");
+            OnStatusUpdate(this, "Connecting");
             m_AuthSocket = new FLAPSocket(FLAPSocketType.Auth);
             m_AuthSocket.OnReceivePacket += new FLAPSocket.ReceivePacketHandler(Socket_OnReceivePacket);
             m_AuthSocket.Connect(host, port);
@@ -140,13 +149,13 @@ namespace Oscar5Plugin
             {
                 m_SignedOn = false;
                 if (OnSignedOff != null)
-                    OnSignedOff();
+                    OnSignedOff(this);
             }
         }
 
         public void ChatJoin(string roomname, ushort exchange)
         {
-            ChatInfo chatinfo = new ChatInfo(roomname, exchange);
+            ChatInfo chatinfo = new ChatInfo(this, roomname, exchange);
             m_ChatJoinQueue.Enqueue(chatinfo);
             if (m_ChatNavSocket != null && m_ChatNavSocket.RawSocket.Connected)
                 ProcessChatJoinQueue();
@@ -159,13 +168,15 @@ namespace Oscar5Plugin
             FLAPSocket chatsock = ((ChatInfo)chatinfo).Socket;
             chatsock.Close();
             m_ChatSockets.Remove(chatsock);
-            OnChatLeave(chatinfo, false, false);
+            OnChatLeave(this, chatinfo, false, false);
         }
 
-        public void ChatMessage(IChatInfo chatinfo, string message)
+        public ulong ChatMessage(IChatInfo chatinfo, string message)
         {
             FLAPSocket chatsock = ((ChatInfo)chatinfo).Socket;
-            chatsock.SendPacket(PacketBuilder.SNACChat.Message(message));
+            FLAPPacket packet = PacketBuilder.SNACChat.Message(message);
+            chatsock.SendPacket(packet);
+            return Tools.GetQword(packet.Data, 10);
         }
 
         public void ChatBan(IChatInfo chatinfo, string screenname)
@@ -184,6 +195,14 @@ namespace Oscar5Plugin
             chatsock.SendPacket(PacketBuilder.SNACChat.Unban(screenname, fnacid));
         }
 
+        public void ChatKick(IChatInfo chatinfo, string screenname)
+        {
+            FLAPSocket chatsock = ((ChatInfo)chatinfo).Socket;
+            uint fnacid = GetNextFNACID();
+            m_PendingKicks.Add(fnacid, screenname);
+            chatsock.SendPacket(PacketBuilder.SNACChat.Kick(screenname, fnacid));
+        }
+
         public void ChatClose(IChatInfo chatinfo)
         {
             FLAPSocket chatsock = ((ChatInfo)chatinfo).Socket;
@@ -194,11 +213,13 @@ namespace Oscar5Plugin
         public event ChatLeaveHandler OnChatLeave;
         public event ChatMessageHandler OnChatMessage;
         public event ChatUserHandler OnChatOwnerDetect, OnChatBan, OnChatBanFailed, OnChatUnban,
-            OnChatUnbanFailed, OnChatUserJoin, OnChatUserLeave;
+            OnChatUnbanFailed, OnChatKick, OnChatKickFailed, OnChatUserJoin, OnChatUserLeave;
 
         public event SignOnHandler OnSignedOn;
 
         public event SignOffHandler OnSignedOff;
+
+        public event ErrorCodeHandler OnSignOnError;
 
         public event StatusUpdateHandler OnStatusUpdate;
 
@@ -234,7 +255,7 @@ namespace Oscar5Plugin
                 case FLAPChannel.SNAC:
                     if (OnRawPacket != null)
                     {
-                        if (OnRawPacket(packet.Data))
+                        if (OnRawPacket(this, packet.Data))
                             HandleSNAC(packet);
                     }
                     else
@@ -315,7 +336,7 @@ namespace Oscar5Plugin
                             if (!InBounds(packet.Data, 12, authcookie.Length))
                                 break;
                             Buffer.BlockCopy(packet.Data, 12, authcookie, 0, authcookie.Length);
-                            OnStatusUpdate("Authorizing");
+                            OnStatusUpdate(this, "Authorizing");
                             packet.Socket.SendPacket(PacketBuilder.SNACSignOn.Logon(m_ScreenName, m_Password, authcookie));
                             break;
                         case 0x0003:
@@ -365,7 +386,7 @@ namespace Oscar5Plugin
                 pos += length;
             }
 
-            OnStatusUpdate("Authorized");
+            OnStatusUpdate(this, "Authorized");
 
             m_Cookies.Add(bosinfo, boscookie);
             packet.Socket.SendPacket(PacketBuilder.FLAPClose());
@@ -411,14 +432,15 @@ namespace Oscar5Plugin
             switch (packet.Socket.SocketType)
             {
                 case FLAPSocketType.BOS:
-                    OnStatusUpdate("Signed On");
-                    OnSignedOn();
+                    m_SignedOn = true;
+                    OnStatusUpdate(this, "Signed On");
+                    OnSignedOn(this);
                     break;
                 case FLAPSocketType.ChatNavigation:
                     ProcessChatJoinQueue();
                     break;
                 case FLAPSocketType.Chat:
-                    OnChatJoin(m_ChatSockets[packet.Socket]);
+                    OnChatJoin(this, m_ChatSockets[packet.Socket]);
                     break;
             }
         }
@@ -529,9 +551,9 @@ namespace Oscar5Plugin
                             dataend++;
                             if (namelen + 2 > tlvend - dataend)
                                 break;
-                            chatinfo.FullName = ASCIIEncoding.ASCII.GetString(packet.Data, dataend, namelen);
+                            chatinfo.m_FullName = ASCIIEncoding.ASCII.GetString(packet.Data, dataend, namelen);
                             dataend += namelen;
-                            chatinfo.Instance = Tools.GetWord(packet.Data, dataend);
+                            chatinfo.m_Instance = Tools.GetWord(packet.Data, dataend);
                             dataend += 2;
                             dataend += 3;
 
@@ -551,14 +573,14 @@ namespace Oscar5Plugin
                                     case 0xD2:
                                         break;
                                     case 0x6A:
-                                        chatinfo.DisplayName = ASCIIEncoding.ASCII.GetString(packet.Data, dataend, entrylen);
+                                        chatinfo.m_DisplayName = ASCIIEncoding.ASCII.GetString(packet.Data, dataend, entrylen);
                                         break;
                                     case 0xD1:
                                         if (entrylen >= 2)
-                                            chatinfo.MaxMessageLength = Tools.GetWord(packet.Data, dataend);
+                                            chatinfo.m_MaxMessageLength = Tools.GetWord(packet.Data, dataend);
                                         break;
                                     case 0xD3:
-                                        chatinfo.DisplayName = ASCIIEncoding.ASCII.GetString(packet.Data, dataend, entrylen);
+                                        chatinfo.m_DisplayName = ASCIIEncoding.ASCII.GetString(packet.Data, dataend, entrylen);
                                         break;
                                 }
                                 dataend += entrylen;
@@ -581,6 +603,9 @@ namespace Oscar5Plugin
         {
             ChatInfo chatinfo = m_ChatSockets[packet.Socket];
             string sender = null, message = null;
+            if (!InBounds(packet.Data, 10, 8))
+                return;
+            ulong icbmcookie = Tools.GetQword(packet.Data, 10);
 
             int pos = 20;
 
@@ -634,7 +659,7 @@ namespace Oscar5Plugin
             }
 
             if (OnChatMessage != null)
-                OnChatMessage(chatinfo, sender, message);
+                OnChatMessage(this, chatinfo, sender, icbmcookie, message);
         }
 
         private void HandleChatOwnerDetect(FLAPPacket packet)
@@ -648,10 +673,11 @@ namespace Oscar5Plugin
                 return;
             string owner = ASCIIEncoding.ASCII.GetString(packet.Data, pos, len);
 
-            m_ChatSockets[packet.Socket].Owner = owner;
+            m_ChatSockets[packet.Socket].m_Owner = owner;
+            m_ChatSockets[packet.Socket].m_OwnershipAquired = owner == m_ScreenName;
 
             if (OnChatOwnerDetect != null)
-                OnChatOwnerDetect(m_ChatSockets[packet.Socket], owner);
+                OnChatOwnerDetect(this, m_ChatSockets[packet.Socket], owner);
         }
 
         private void HandleChatError(FLAPPacket packet)
@@ -664,18 +690,26 @@ namespace Oscar5Plugin
             if (m_PendingBans.ContainsKey(fnacid))
             {
                 if (error == 0)
-                    OnChatBan(m_ChatSockets[packet.Socket], m_PendingBans[fnacid]);
+                    OnChatBan(this, m_ChatSockets[packet.Socket], m_PendingBans[fnacid]);
                 else if (error == 13)
-                    OnChatBanFailed(m_ChatSockets[packet.Socket], m_PendingBans[fnacid]);
+                    OnChatBanFailed(this, m_ChatSockets[packet.Socket], m_PendingBans[fnacid]);
                 m_PendingBans.Remove(fnacid);
             }
             else if (m_PendingUnbans.ContainsKey(fnacid))
             {
                 if (error == 0)
-                    OnChatUnban(m_ChatSockets[packet.Socket], m_PendingUnbans[fnacid]);
+                    OnChatUnban(this, m_ChatSockets[packet.Socket], m_PendingUnbans[fnacid]);
                 else if (error == 13)
-                    OnChatUnbanFailed(m_ChatSockets[packet.Socket], m_PendingUnbans[fnacid]);
+                    OnChatUnbanFailed(this, m_ChatSockets[packet.Socket], m_PendingUnbans[fnacid]);
                 m_PendingUnbans.Remove(fnacid);
+            }
+            else if (m_PendingKicks.ContainsKey(fnacid))
+            {
+                if (error == 0)
+                    OnChatKick(this, m_ChatSockets[packet.Socket], m_PendingKicks[fnacid]);
+                else if (error == 13)
+                    OnChatKickFailed(this, m_ChatSockets[packet.Socket], m_PendingKicks[fnacid]);
+                m_PendingKicks.Remove(fnacid);
             }
         }
 
@@ -711,7 +745,7 @@ namespace Oscar5Plugin
                 }
 
                 if (OnChatUserJoin != null)
-                    OnChatUserJoin(m_ChatSockets[packet.Socket], screenname);
+                    OnChatUserJoin(this, m_ChatSockets[packet.Socket], screenname);
             }
         }
 
@@ -747,7 +781,7 @@ namespace Oscar5Plugin
                 }
 
                 if (OnChatUserLeave != null)
-                    OnChatUserLeave(m_ChatSockets[packet.Socket], screenname);
+                    OnChatUserLeave(this, m_ChatSockets[packet.Socket], screenname);
             }
         }
         #endregion
@@ -786,11 +820,43 @@ namespace Oscar5Plugin
         {
         }
 
+        /// <summary>
+        /// Reads "Server=host" and "Port=number" lines; what they leave out stays at
+        /// DefaultServer and DefaultPort.
+        /// </summary>
+        public void Load(IPluginHost host, FileStream settingsfile)
+        {
+            m_SettingsFile = settingsfile;
+            m_Server = DefaultServer;
+            m_Port = DefaultPort;
+            StreamReader reader = new StreamReader(settingsfile);
+            string line;
+            while ((line = reader.ReadLine()) != null)
+            {
+                string[] pair = line.Split("=".ToCharArray(), 2);
+                if (pair.Length < 2)
+                    continue;
+                if (pair[0].Trim() == "Server")
+                    m_Server = pair[1].Trim();
+                else if (pair[0].Trim() == "Port")
+                    m_Port = Convert.ToInt32(pair[1].Trim());
+            }
+        }
+
+        public void ShowProperties()
+        {
+        }
+
+        public void SaveSettings()
+        {
+        }
+
         #endregion
         #region IPlugin Members
 
         public void Unload()
         {
+            m_SettingsFile.Close();
         }
 
         public void UpdateUI()

@@ -86,11 +86,11 @@ namespace Oscar5Plugin
 
         public static void PutSNACHeader(IList<byte> buffer, ushort family, ushort subfamily, ushort fnacflags, uint fnacid)
         {
-            // Writes only the first six bytes of the header. The fnacid argument is not written to
-            // the buffer.
+            // The header is ten bytes: family, subtype, flags, then the request id at offset 6.
             PutWord(buffer, 0, family);
             PutWord(buffer, 2, subfamily);
             PutWord(buffer, 4, fnacflags);
+            PutDword(buffer, 6, fnacid);
         }
     }
 }
