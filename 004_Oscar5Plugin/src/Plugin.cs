@@ -91,6 +91,8 @@ namespace Oscar5Plugin
             m_AuthSocket.Connect(host, port);
         }
 
+        // Closing the BOS socket signs off again from its receive thread as well; one at a time.
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
         public void SignOff()
         {
             if (m_AuthSocket != null)
