@@ -529,8 +529,10 @@ namespace SimpleAutoban {
 
         /// <summary>
         /// Each tick sends at most one action, and pending kicks always go before pending bans.
-        /// Handled items are removed, so nothing is sent twice.
+        /// Handled items are removed, so nothing is sent twice; ticks come on pool threads, so
+        /// they run one at a time.
         /// </summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
         public void Banpause_event2(object source, ElapsedEventArgs e)
         {
 

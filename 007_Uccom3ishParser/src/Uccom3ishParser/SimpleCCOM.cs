@@ -1056,8 +1056,10 @@ namespace Uccom3ishParser
         /// Runs on each timer tick and sends at most one queued action: a kick if any is queued,
         /// else an unban, else a ban. Kicks therefore always go ahead of unbans, and unbans ahead
         /// of bans. Each loop removes its item and returns at once, so the enumerator never
-        /// advances past a changed list.
+        /// advances past a changed list. Ticks come on pool threads, one millisecond apart at
+        /// first, so they run one at a time, or a slow send would see its name again.
         /// </summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
         public void Banpause_event(Object source, ElapsedEventArgs e)
         {
             if (source == m_BanPause)
