@@ -72,9 +72,8 @@ namespace Uccom3ishParser
 
         public IList<ICommandInfo> List_Commands
         {
-            // The cast through object relies on a runtime conversion from List<CommandInfo> to
-            // IList<ICommandInfo>.
-            get { return (IList<ICommandInfo>)(object)m_Commands; }
+            // A List<CommandInfo> is no IList<ICommandInfo>, so this is a copy of the list.
+            get { return m_Commands.ConvertAll<ICommandInfo>(c => c); }
         }
 
         public IDictionary<string, IUserInfo> List_Users
@@ -277,6 +276,8 @@ namespace Uccom3ishParser
                     }
                 case "UserInfo":
                     {
+                        if (args2.Length < 1)
+                            args2 = userinfo.ScreenName;
                         if (args2.Length > 0)
                         {
                             //complete the sn. search all users here for a substring
@@ -357,12 +358,11 @@ namespace Uccom3ishParser
                                 {
                                     for (int i = 1; i < temp2.Length; i++)
                                     {
-                                        // "+all" or "-all" both call CCOMSetPermissions with
-                                        // false. The same token then also goes to
-                                        // CCOMSetPermission with "all" as a command name.
+                                        // "+all" grants every command and "-all" takes every one
+                                        // away.
                                         if (temp2[i].Substring(1) == "all")
-                                            CCOMSetPermissions(temp2[0], false);
-                                        if (temp2[i][0] == '-') CCOMSetPermission(temp2[0], temp2[i].Substring(1), false);
+                                            CCOMSetPermissions(temp2[0], temp2[i][0] == '+');
+                                        else if (temp2[i][0] == '-') CCOMSetPermission(temp2[0], temp2[i].Substring(1), false);
                                         else if (temp2[i][0] == '+') CCOMSetPermission(temp2[0], temp2[i].Substring(1), true);
                                     }
                                 }
@@ -849,8 +849,8 @@ namespace Uccom3ishParser
             {
                 StringBuilder sb = new StringBuilder();
                 UserInfo user2 = (UserInfo)m_Users[screenname];
-                // Finds the command by its text. A '+' adds it if missing. Any other call removes
-                // it if present, otherwise it does nothing. The reply lists only what changed.
+                // Finds the command by its text. A '+' adds it if missing, a '-' removes it if
+                // present, otherwise it does nothing. The reply lists only what changed.
                 foreach (CommandInfo c in m_Commands)
                 {
                     if (c.Command == command)
@@ -861,7 +861,7 @@ namespace Uccom3ishParser
                             sb.Append("+" + c.Command + " ");
                             break;
                         }
-                        else if (user2.m_Permissions.Contains(c))
+                        else if (!allowed && user2.m_Permissions.Contains(c))
                         {
                             user2.m_Permissions.Remove(c);
                             sb.Append("-" + c.Command + " ");
@@ -882,19 +882,17 @@ namespace Uccom3ishParser
             {
                 StringBuilder sb = new StringBuilder();
                 UserInfo user2 = (UserInfo)m_Users[screenname];
-                // The loop stops at the first command that is either added or already held, so at
-                // most one command changes per call.
+                // Every command is granted, or every one taken away.
                 foreach (CommandInfo c in m_Commands)
                 {
                     if (allowed && !user2.m_Permissions.Contains(c))
                     {
                         user2.m_Permissions.Add(c);
                         sb.Append("+" + c.Command + " ");
-                        break;
                     }
-                    else if (user2.m_Permissions.Contains(c))
+                    else if (!allowed && user2.m_Permissions.Contains(c))
                     {
-                        break;
+                        user2.m_Permissions.Remove(c);
                     }
                 }
                 m_PluginHost.SendChatMessageByType("<font face=Verdana color=3333FF size=3><Body bgcolor=CCCCCC>[ Lighthouse YCOP Edition", "Set Permissions » All", false);

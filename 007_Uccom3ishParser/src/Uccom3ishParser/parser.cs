@@ -42,17 +42,17 @@ namespace Uccom3ishParser
 		public void button1_Click(object sender, EventArgs e)            { /// Fileload
 			
 // Each file is opened and closed first, so a missing one throws FileNotFoundException before any
-// name is added. All five files must exist, PermsList.txt included.
-File.OpenRead("OpList.txt").Dispose();	File.OpenRead("LOpList.txt").Dispose();            File.OpenRead("ImmList.txt").Dispose();      File.OpenRead("LImmList.txt").Dispose();     File.OpenRead("PermsList.txt").Dispose();
+// name is added. All four files that the save writes must exist.
+File.OpenRead("OpList.txt").Dispose();	File.OpenRead("LOpList.txt").Dispose();            File.OpenRead("ImmList.txt").Dispose();      File.OpenRead("LImmList.txt").Dispose();
                 var input   = new StreamReader(Convert.ToString("OpList.txt"));    var input2  = new StreamReader(Convert.ToString("LOpList.txt"));    var input3  = new StreamReader(Convert.ToString("ImmList.txt"));
-                var input4  = new StreamReader(Convert.ToString("LImmList.txt"));  var input5  = new StreamReader(Convert.ToString("PermsList.txt"));
+                var input4  = new StreamReader(Convert.ToString("LImmList.txt"));
                 // Reads until Peek returns -1 at end of file. Blank lines are passed on as names
                 // too.
                 while (input.Peek()  >= 0) { m_CCOMPlugin.CCOMAddOp(       Convert.ToString(input.ReadLine()),  "*Internal*"); }
                 while (input2.Peek() >= 0) { m_CCOMPlugin.CCOMAddLockOp(   Convert.ToString(input2.ReadLine()), "*Internal*"); }
                 while (input3.Peek() >= 0) { m_CCOMPlugin.CCOMAddImmune(   Convert.ToString(input3.ReadLine()), "*Internal*"); }
                 while (input4.Peek() >= 0) { m_CCOMPlugin.CCOMAddLockImmune(Convert.ToString(input4.ReadLine()), "*Internal*"); }
-                input.Dispose(); input2.Dispose(); input3.Dispose(); input4.Dispose(); input5.Dispose();
+                input.Dispose(); input2.Dispose(); input3.Dispose(); input4.Dispose();
                 // Rebuilds the lists from m_Users so the loaded entries appear.
                 UpdateUI();
 		}
@@ -434,6 +434,7 @@ File.OpenRead("OpList.txt").Dispose();	File.OpenRead("LOpList.txt").Dispose();  
             this.button2.TabIndex = 10;
             this.button2.Text = "Select All Perms";
             this.button2.UseVisualStyleBackColor = true;
+            this.button2.Click += new System.EventHandler(this.button2_Click);
             // 
             // PanelOps
             // 
