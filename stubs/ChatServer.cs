@@ -262,17 +262,14 @@ namespace ChatServer
         }
 
         /// <summary>
-        /// A message goes to everyone in the room, its sender too, with the sender's cookie.
+        /// A message goes to everyone in the room, its sender too, with the sender's cookie. A
+        /// name typed at the console need not be in the room: it talks as a ghost.
         /// </summary>
         public void Say(Room room, string screenname, byte[] cookie, string text)
         {
             List<Member> members;
             lock (m_Lock)
-            {
-                if (!room.Members.Exists(m => m.ScreenName == screenname))
-                    return;
                 members = new List<Member>(room.Members);
-            }
             byte[] message = Join(cookie, Words(3), TLV(0x03, UserInfo(screenname)), TLV(0x01, new byte[0]),
                 TLV(0x05, TLV(0x01, Latin1.GetBytes(text))));
             foreach (Member m in members)

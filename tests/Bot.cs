@@ -1,15 +1,17 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using ChatServer;
 using LighthouseShared;
+using Uccom3ishParser;
 
 namespace Lighthouse.Tests
 {
     /// <summary>
     /// The program as it starts, in a room of its own on the stand-in server that the shipped
-    /// Oscar5Plugin.settings names (127.0.0.1:5190); people in the room are played through the
-    /// stand-in's console calls.
+    /// Oscar5Plugin.settings names (127.0.0.1:5190); the people in the room are played through
+    /// the stand-in's console calls.
     /// </summary>
     class Bot : IDisposable
     {
@@ -24,8 +26,7 @@ namespace Lighthouse.Tests
 
         public readonly Host Host;
         public readonly string Room, Owner, Name;
-        public Server Server { get { return Shared.Value; } }
-        public Room ChatRoom { get { return Server.GetRoom(Room, 4); } }
+        int m_Mark;
 
         public Bot()
         {
@@ -41,6 +42,15 @@ namespace Lighthouse.Tests
             Host = new Host(settings, Path.GetDirectoryName(typeof(Host).Assembly.Location));
         }
 
+        public Server Server { get { return Shared.Value; } }
+        public Room ChatRoom { get { return Server.GetRoom(Room, 4); } }
+        public SimpleCCOM CCOM { get { return (SimpleCCOM)Host.CCOMPlugin; } }
+
+        public IUserInfo User(string screenname)
+        {
+            return Host.CCOMPlugin.List_Users[screenname];
+        }
+
         /// <summary>
         /// Starts the program and waits until both accounts are in the room.
         /// </summary>
@@ -48,7 +58,7 @@ namespace Lighthouse.Tests
         {
             Server.ToString();
             Host.Start();
-            Wait.For(() => Host.ChatInfoCCOM != null && Host.ChatInfoCCOM.Owner != null, "the bot in " + Room);
+            Wait.For(() => Host.ChatInfoCCOM != null && Host.ChatInfoCCOM.Owner != null && Host.ChatInfoOwner.Owner != null, "the bot in " + Room);
             return this;
         }
 
@@ -58,25 +68,43 @@ namespace Lighthouse.Tests
         public void Join(string screenname)
         {
             Server.Join(ChatRoom, screenname, null);
-            Wait.For(() => Host.CCOMPlugin.List_Users.ContainsKey(screenname) && Host.CCOMPlugin.List_Users[screenname].Here, screenname + " seen");
+            Wait.For(() => Host.CCOMPlugin.List_Users.ContainsKey(screenname) && User(screenname).Here, screenname + " seen");
+        }
+
+        /// <summary>
+        /// A person joins and is made an op in the Ops panel's way; with all, every command is
+        /// ticked for them.
+        /// </summary>
+        public void Op(string screenname, bool all)
+        {
+            Join(screenname);
+            CCOM.CCOMAddOp(screenname, "*Internal*");
+            if (all)
+                CCOM.CCOMSetPermissions(screenname, true);
         }
 
         public void Say(string screenname, string text)
         {
+            m_Mark = Transcript.Count;
             Server.Say(ChatRoom, screenname, BitConverter.GetBytes(DateTime.Now.Ticks), text);
         }
 
         /// <summary>
-        /// Waits for the bot to say this in the room, as the stand-in prints it.
+        /// Waits for the bot to say all of these in one line, after the last Say.
         /// </summary>
-        public void Hears(string text)
+        public void Hears(params string[] texts)
         {
-            Wait.For(() => Transcript.Has("[" + Room + "] " + Name + ": " + text), "\"" + text + "\" in " + Room);
+            Prints(Name + ": ", texts);
         }
 
-        public bool Said(string text)
+        /// <summary>
+        /// Waits for the stand-in to print this of the room, after the last Say.
+        /// </summary>
+        public void Prints(string text, params string[] more)
         {
-            return Transcript.Has("[" + Room + "] " + Name + ": " + text);
+            string start = "[" + Room + "] " + text;
+            string[] all = new[] { start }.Concat(more).ToArray();
+            Wait.For(() => Transcript.Has(m_Mark, all), "\"" + text + string.Join(" ", more) + "\" in " + Room);
         }
 
         public void Dispose()

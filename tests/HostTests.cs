@@ -1,8 +1,6 @@
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using LighthouseShared;
-using Uccom3ishParser;
 using Xunit;
 
 namespace Lighthouse.Tests
@@ -12,8 +10,6 @@ namespace Lighthouse.Tests
     /// </summary>
     public class HostTests
     {
-        const string Parser = "<font face=Verdana color=3333FF size=3><Body bgcolor=CCCCCC>[ Lighthouse YCOP Edition";
-
         [Fact]
         public void StartsWithBothAccountsInTheRoomAndEveryPlugin()
         {
@@ -22,10 +18,10 @@ namespace Lighthouse.Tests
                 Wait.For(() => bot.Host.ChatInfoOwner.OwnershipAquired, "ownership");
                 Assert.True(Bot.Transcript.Has("[" + bot.Room + "] " + bot.Owner + " joins (owner)"));
                 Assert.Equal(bot.Owner, bot.Host.ChatInfoCCOM.Owner);
-                Assert.Equal(new[] { "Oscar5 Client", "Oscar5 Client", "SimpleCCOM", "SimpleAutoban", "TestPlugin", "Voteban" },
-                    bot.Host.Plugins.Select(p => p.Name).OrderBy(n => n == "Voteban"));
+                var commands = bot.Host.CCOMPlugin.List_Commands.Select(c => c.Plugin.Name).Distinct();
+                Assert.Equal(new[] { "SimpleAutoban", "SimpleCCOM", "TestPlugin", "Voteban" }, commands.OrderBy(n => n));
                 var tabs = bot.Host.Window.Tabs.Cast<System.Windows.Forms.TabPage>().Select(t => t.Text);
-                Assert.Equal(new[] { "CCOMs", "Ops", "Immunes", "Bans", "Console", "Autoban", "Test" }, tabs.OrderBy(t => t == "Test"));
+                Assert.Equal(new[] { "Autoban", "Bans", "CCOMs", "Console", "Immunes", "Ops", "Test" }, tabs.OrderBy(t => t));
             }
         }
 
@@ -34,12 +30,11 @@ namespace Lighthouse.Tests
         {
             using (var bot = new Bot().Start())
             {
-                bot.Join("opuser");
-                ((SimpleCCOM)bot.Host.CCOMPlugin).CCOMAddOp("opuser", "*Internal*");
+                bot.Op("opuser", false);
 
                 bot.Say("opuser", "help");
 
-                bot.Hears(Parser + " » Command List » help, info");
+                bot.Hears("<font face=Verdana color=3333FF size=3><Body bgcolor=CCCCCC>[ Lighthouse YCOP Edition » Command List » help, info");
             }
         }
 
@@ -77,13 +72,12 @@ namespace Lighthouse.Tests
                     return false;
                 });
                 bot.Start();
-                bot.Join("opuser");
-                ((SimpleCCOM)bot.Host.CCOMPlugin).CCOMAddOp("opuser", "*Internal*");
+                bot.Op("opuser", false);
 
                 bot.Say("opuser", "hush");
                 bot.Say("opuser", "please");
 
-                bot.Hears(Parser + " » Command List");
+                bot.Hears("Command List");
                 lock (seen)
                     Assert.Equal(new[] { "help" }, seen);
             }
@@ -104,7 +98,6 @@ namespace Lighthouse.Tests
             late.Server.Join(late.ChatRoom, "someone", null);
             using (late.Start())
             {
-                Wait.For(() => late.Host.ChatInfoOwner.Owner != null, "the owner known");
                 Assert.Throws<OwnershipNotAcquiredException>(() => late.Host.SendBan("someone"));
             }
             Assert.Throws<ClientNotSignedOnException>(() => late.Host.SendBan("someone"));

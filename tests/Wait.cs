@@ -1,7 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.Text;
+using System.Linq;
 using System.Threading;
 using Xunit;
 
@@ -36,16 +37,31 @@ namespace Lighthouse.Tests
     /// </summary>
     class Transcript : StringWriter
     {
+        readonly List<string> m_Lines = new List<string>();
+
         public override void WriteLine(string value)
         {
-            lock (this)
-                base.WriteLine(value);
+            lock (m_Lines)
+                m_Lines.Add(value);
+        }
+
+        public int Count
+        {
+            get { lock (m_Lines) return m_Lines.Count; }
+        }
+
+        /// <summary>
+        /// Whether a line from the from-th on holds all of these texts.
+        /// </summary>
+        public bool Has(int from, params string[] texts)
+        {
+            lock (m_Lines)
+                return m_Lines.Skip(from).Any(line => texts.All(line.Contains));
         }
 
         public bool Has(string text)
         {
-            lock (this)
-                return ToString().Contains(text);
+            return Has(0, text);
         }
     }
 }

@@ -45,11 +45,6 @@ namespace Lighthouse
             m_SendTimer.Elapsed += SendTimer_Elapsed;
         }
 
-        public IList<IPlugin> Plugins
-        {
-            get { return m_Plugins; }
-        }
-
         #region Start and stop
         /// <summary>
         /// Loads the plug-ins (the client twice, then the command parser, then the general ones)
