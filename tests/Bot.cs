@@ -78,14 +78,27 @@ namespace Lighthouse.Tests
         public void Op(string screenname, bool all)
         {
             Join(screenname);
+            Mark();
             CCOM.CCOMAddOp(screenname, "*Internal*");
+            Hears("Add Op » " + screenname);
             if (all)
+            {
                 CCOM.CCOMSetPermissions(screenname, true);
+                Hears("Set Permissions » All");
+            }
+        }
+
+        /// <summary>
+        /// What the bot says from now on is what Hears waits for.
+        /// </summary>
+        public void Mark()
+        {
+            m_Mark = Transcript.Count;
         }
 
         public void Say(string screenname, string text)
         {
-            m_Mark = Transcript.Count;
+            Mark();
             Server.Say(ChatRoom, screenname, BitConverter.GetBytes(DateTime.Now.Ticks), text);
         }
 

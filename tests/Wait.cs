@@ -59,6 +59,12 @@ namespace Lighthouse.Tests
                 return m_Lines.Skip(from).Any(line => texts.All(line.Contains));
         }
 
+        public string[] Lines(string text)
+        {
+            lock (m_Lines)
+                return m_Lines.Where(line => line.Contains(text)).ToArray();
+        }
+
         public bool Has(string text)
         {
             return Has(0, text);
