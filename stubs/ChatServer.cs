@@ -121,10 +121,8 @@ namespace ChatServer
                     HandleCreateRoom(conn, data, requestid);
                     break;
                 case 0x0E0005: // a message to the room
-                    string text = null;
-                    for (int pos = 20; pos + 4 <= data.Length; pos += 4 + Word(data, pos + 2))
-                        if (Word(data, pos) == 0x05)
-                            text = TLVString(Slice(data, pos + 4, Word(data, pos + 2)), 0, 0x01);
+                    byte[] info = FindTLV(data, 20, 0x05);
+                    string text = info == null ? null : TLVString(info, 0, 0x01);
                     Say(conn.Ticket.Room, screenname, Slice(data, 10, 8), text ?? "");
                     break;
                 case 0x0E0031:
@@ -345,12 +343,21 @@ namespace ChatServer
             return Join(ByteString(screenname), Words(0), Words(0));
         }
 
-        private static string TLVString(byte[] data, int pos, ushort type)
+        /// <summary>
+        /// The value of the first TLV of this type from pos on, or null.
+        /// </summary>
+        private static byte[] FindTLV(byte[] data, int pos, ushort type)
         {
             for (; pos + 4 <= data.Length; pos += 4 + Word(data, pos + 2))
                 if (Word(data, pos) == type)
-                    return Latin1.GetString(data, pos + 4, Word(data, pos + 2));
+                    return Slice(data, pos + 4, Word(data, pos + 2));
             return null;
+        }
+
+        private static string TLVString(byte[] data, int pos, ushort type)
+        {
+            byte[] value = FindTLV(data, pos, type);
+            return value == null ? null : Latin1.GetString(value);
         }
 
         private static ushort Word(byte[] data, int pos)
