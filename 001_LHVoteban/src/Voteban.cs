@@ -37,23 +37,28 @@ namespace LHVoteban {
             m_Loaded = true;
             // Background loop runs until Unload clears m_Loaded, sampling present users every 5
             // seconds.
+            // The counters are read by ChatMessage_Callback on the chat's thread, so both hold
+            // the plug-in's lock; the walk is over a copy, as joins change the list meanwhile.
             ThreadPool.QueueUserWorkItem(new WaitCallback((o) => {
                 while (m_Loaded) {
-                    foreach(var user in m_PluginHost.CCOMPlugin.List_UsersHere) {
+                    foreach(var user in new List<IUserInfo>(m_PluginHost.CCOMPlugin.List_UsersHere)) {
                         // Names are lowercased with spaces removed, the same key form
                         // ChatMessage_Callback uses for the sender and target.
                         string userlower = user.ScreenName.ToLower().Replace(" ", "");
-                        if (!m_Counters.ContainsKey(userlower))
-                            m_Counters.Add(userlower, new UserCounter());
-                        // Adds the sleep interval per tick, so TimeInChat approximates
-                        // milliseconds present and only grows; it is never reset.
-                        m_Counters[userlower].TimeInChat += 5000;
+                        lock (this) {
+                            if (!m_Counters.ContainsKey(userlower))
+                                m_Counters.Add(userlower, new UserCounter());
+                            // Adds the sleep interval per tick, so TimeInChat approximates
+                            // milliseconds present and only grows; it is never reset.
+                            m_Counters[userlower].TimeInChat += 5000;
+                        }
                     }
                     Thread.Sleep(5000);
                 }
             }));
         }
 
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
         private bool ChatMessage_Callback(IChatInfo chatinfo, ref string screenname, ref string message) {
             string userlower = screenname.ToLower().Replace(" ", "");
             string cleanMessage = message.ToLower().Replace(" ", "");
@@ -97,11 +102,12 @@ namespace LHVoteban {
                                                     Thread.Sleep(120 * 1000);
                                                     // Only clears the vote still aimed at this name; a
                                                     // later vote on a different user is left running.
-                                                    if (m_CurrentVoteUser == sntoban) {
-                                                        lock (m_CurrentVoteUser) {
+                                                    // The check holds the lock a passing vote takes.
+                                                    lock (this) {
+                                                        if (m_CurrentVoteUser == sntoban) {
                                                             m_CurrentVoteUser = null;
+                                                            m_PluginHost.SendChatMessageByType("Voteban", "The vote has expired.");
                                                         }
-                                                        m_PluginHost.SendChatMessageByType("Voteban", "The vote has expired.");
                                                     }
                                                 });
                                             }
