@@ -1,8 +1,9 @@
 // Stand-in for the OSCAR chat service, which can't be had: a small server on loopback that
 // plays the sign-on (0x17), service setup (0x01), room creation (0x0D) and rooms (0x0E) for the
-// client in 004_Oscar5Plugin, as that client sends and parses them. Any screen name and password
-// sign on. The first to join a room owns it; only the owner's ban, unban, kick and close are
-// done (0x0E/0x31..0x34, answered by 0x0E/0x01 with code 0, or 13 when refused).
+// client in 004_Oscar5Plugin, as that client sends and parses them. Any screen name signs on; its
+// first password is its password from then on, and another one is refused (error code 5). The
+// first to join a room owns it; only the owner's ban, unban, kick and close are done
+// (0x0E/0x31..0x34, answered by 0x0E/0x01 with code 0, or 13 when refused).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -21,7 +22,9 @@ namespace ChatServer
         private readonly object m_Lock = new object();
         private readonly Dictionary<string, Ticket> m_Tickets = new Dictionary<string, Ticket>();
         private readonly Dictionary<string, Room> m_Rooms = new Dictionary<string, Room>();
+        private readonly Dictionary<string, string> m_Passwords = new Dictionary<string, string>();
         private readonly Random m_Random = new Random();
+        private readonly byte[] m_Key;
 
         public int AuthPort { get { return ((IPEndPoint)m_Auth.LocalEndpoint).Port; } }
         public int ServicePort { get { return ((IPEndPoint)m_Services.LocalEndpoint).Port; } }
@@ -35,6 +38,8 @@ namespace ChatServer
             m_Auth = new TcpListener(IPAddress.Loopback, authport);
             m_Services = new TcpListener(IPAddress.Loopback, serviceport);
             m_Out = output;
+            // One key for every MD5 login, so that a password's hash is the same each time.
+            m_Key = Latin1.GetBytes(m_Random.Next(100000000, 999999999).ToString());
         }
 
         public void Start()
@@ -93,11 +98,23 @@ namespace ChatServer
             switch (family << 16 | subtype)
             {
                 case 0x170006: // sign-on: send the key for the MD5 login
-                    byte[] key = Latin1.GetBytes(m_Random.Next(100000000, 999999999).ToString());
-                    conn.SendSNAC(0x17, 0x07, requestid, Words(key.Length), key);
+                    conn.SendSNAC(0x17, 0x07, requestid, Words(m_Key.Length), m_Key);
                     break;
-                case 0x170002: // login: any password; hand on to the services port
+                case 0x170002: // login: the first password (its hash) is kept; hand on to the services port
                     screenname = TLVString(data, 10, 0x01);
+                    string hash = Convert.ToBase64String(FindTLV(data, 10, 0x25) ?? new byte[0]);
+                    bool right;
+                    lock (m_Lock)
+                    {
+                        if (!m_Passwords.ContainsKey(screenname))
+                            m_Passwords.Add(screenname, hash);
+                        right = m_Passwords[screenname] == hash;
+                    }
+                    if (!right)
+                    {
+                        conn.SendSNAC(0x17, 0x03, requestid, TLV(0x01, Latin1.GetBytes(screenname)), TLV(0x08, Words(5)));
+                        break;
+                    }
                     conn.SendSNAC(0x17, 0x03, requestid, TLV(0x01, Latin1.GetBytes(screenname)),
                         TLV(0x05, Latin1.GetBytes(IPAddress.Loopback + ":" + ServicePort)),
                         TLV(0x06, NewTicket(screenname, null)));

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using ChatServer;
 using LighthouseShared;
 using Oscar5Plugin;
@@ -39,6 +40,14 @@ namespace Lighthouse.Tests
             public bool Has(string line) { lock (Seen) return Seen.Exists(s => s.StartsWith(line)); }
         }
 
+        static Plugin Loaded(Server server)
+        {
+            var plugin = new Plugin();
+            plugin.Load(null, Wait.Settings(server.AuthPort));
+            plugin.OnStatusUpdate += (sender, status) => { };
+            return plugin;
+        }
+
         static Server Start(Transcript transcript)
         {
             var server = new Server(0, 0, transcript);
@@ -59,6 +68,37 @@ namespace Lighthouse.Tests
             Assert.True(first.Chat.OwnershipAquired);
             Assert.False(second.Chat.OwnershipAquired);
             Wait.For(() => first.Has("join secondone"), "the first to see the second join");
+        }
+
+        [Fact]
+        public void AScreenNamesPasswordIsItsFirstOneAndAnotherIsRefused()
+        {
+            var server = Start(new Transcript());
+            new Client(server, "firstone", "lobby");
+            Plugin again = Loaded(server);
+            int code = 0;
+            again.OnSignOnError += (sender, error, description) => code = error;
+
+            again.SignOn("First One", "another password");
+
+            Wait.For(() => code == 5, "the refusal");
+            Assert.False(again.SignedOn);
+        }
+
+        [Fact]
+        public void TwoRoomsJoinedAtOnceAreBothJoined()
+        {
+            var server = Start(new Transcript());
+            Plugin client = Loaded(server);
+            var joined = new List<string>();
+            client.OnSignedOn += sender => { sender.ChatJoin("first", 4); sender.ChatJoin("second", 4); };
+            client.OnChatJoin += (sender, chat) => { lock (joined) joined.Add(chat.DisplayName); };
+
+            client.SignOn("twice", "pw");
+
+            Wait.For(() => { lock (joined) return joined.Count == 2; }, "both rooms");
+            Assert.True(client.SignedOn);
+            Assert.Equal(new[] { "first", "second" }, joined.OrderBy(n => n));
         }
 
         [Fact]

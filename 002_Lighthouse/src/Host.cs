@@ -80,6 +80,7 @@ namespace Lighthouse
                 LoadPlugin(type);
 
             m_ClientOwner.OnStatusUpdate += Client_OnStatusUpdate;
+            m_ClientOwner.OnSignOnError += Client_OnSignOnError;
             m_ClientOwner.OnSignedOn += sender => sender.ChatJoin(m_Settings.Room, m_Settings.Exchange);
             m_ClientOwner.OnChatJoin += Owner_OnChatJoin;
             m_ClientOwner.OnChatBan += (sender, chat, name) => Route(() => m_CCOMPlugin.HandleBan(name));
@@ -90,6 +91,7 @@ namespace Lighthouse
             m_ClientOwner.OnChatKickFailed += (sender, chat, name) => Route(() => m_CCOMPlugin.HandleKickFailed(name));
 
             m_ClientCCOM.OnStatusUpdate += Client_OnStatusUpdate;
+            m_ClientCCOM.OnSignOnError += Client_OnSignOnError;
             m_ClientCCOM.OnSignedOn += sender => sender.ChatJoin(m_Settings.Room, m_Settings.Exchange);
             m_ClientCCOM.OnChatJoin += CCOM_OnChatJoin;
             m_ClientCCOM.OnChatLeave += CCOM_OnChatLeave;
@@ -131,6 +133,11 @@ namespace Lighthouse
         private void Client_OnStatusUpdate(IClientPlugin sender, string status)
         {
             Log(LogLevel.Normal, sender.ScreenName + ": " + status);
+        }
+
+        private void Client_OnSignOnError(IClientPlugin sender, int code, string description)
+        {
+            Log(LogLevel.Minimal, sender.ScreenName + ": sign-on refused, error " + code + " " + description);
         }
 
         private void Owner_OnChatJoin(IClientPlugin sender, IChatInfo chatinfo)

@@ -23,7 +23,9 @@ namespace Oscar5Plugin
         int m_Port;
         FileStream m_SettingsFile;
 
-        Dictionary<string, byte[]> m_Cookies;
+        // The cookie each new service connection presents; connections to one server can wait
+        // at once, so they are told apart by socket.
+        Dictionary<FLAPSocket, byte[]> m_Cookies;
 
         #region IClientplugin members
         public string DefaultServer
@@ -70,7 +72,9 @@ namespace Oscar5Plugin
 
         public void SignOn(string screenname, string password, string host, int port)
         {
-            m_Cookies = new Dictionary<string, byte[]>();
+            // A second sign-on first closes what the first one left open.
+            SignOff();
+            m_Cookies = new Dictionary<FLAPSocket, byte[]>();
             m_ChatNavCreateRequests = new Dictionary<uint, ChatInfo>();
             m_ChatJoinQueue = new Queue<ChatInfo>();
             m_ChatNavRedirectRequests = new Dictionary<uint, ChatInfo>();
@@ -241,16 +245,18 @@ namespace Oscar5Plugin
             {
                 case FLAPChannel.Connect:
 
-                    if (m_Cookies.ContainsKey(packet.Socket.RawSocket.RemoteEndPoint.ToString()))
+                    lock (m_Cookies)
                     {
-                        packet.Socket.SendPacket(PacketBuilder.FLAPCookie(
-                            m_Cookies[packet.Socket.RawSocket.RemoteEndPoint.ToString()]));
-                        m_Cookies.Remove(packet.Socket.RawSocket.RemoteEndPoint.ToString());
-                    }
-                    else
-                    {
-                        packet.Socket.SendPacket(PacketBuilder.FLAPConnection());
-                        packet.Socket.SendPacket(PacketBuilder.SNACSignOn.SignOn(m_ScreenName));
+                        if (m_Cookies.ContainsKey(packet.Socket))
+                        {
+                            packet.Socket.SendPacket(PacketBuilder.FLAPCookie(m_Cookies[packet.Socket]));
+                            m_Cookies.Remove(packet.Socket);
+                        }
+                        else
+                        {
+                            packet.Socket.SendPacket(PacketBuilder.FLAPConnection());
+                            packet.Socket.SendPacket(PacketBuilder.SNACSignOn.SignOn(m_ScreenName));
+                        }
                     }
                     break;
 
@@ -355,6 +361,8 @@ namespace Oscar5Plugin
             string bosip = null;
             int bosport = 0;
             byte[] boscookie = null;
+            string errorurl = null;
+            int errorcode = 0;
 
             int pos = 10;
             int length = 0, id = 0;
@@ -384,13 +392,28 @@ namespace Oscar5Plugin
                         boscookie = new byte[length];
                         Buffer.BlockCopy(packet.Data, pos, boscookie, 0, length);
                         break;
+                    case 0x04:
+                        errorurl = ASCIIEncoding.ASCII.GetString(packet.Data, pos, length);
+                        break;
+                    case 0x08:
+                        if (length >= 2)
+                            errorcode = Tools.GetWord(packet.Data, pos);
+                        break;
                 }
                 pos += length;
             }
 
+            // A refused sign-on (a wrong password, say) names no server: an error code instead.
+            if (bosinfo == null)
+            {
+                packet.Socket.Close();
+                if (OnSignOnError != null)
+                    OnSignOnError(this, errorcode, errorurl);
+                return;
+            }
+
             OnStatusUpdate(this, "Authorized");
 
-            m_Cookies.Add(bosinfo, boscookie);
             packet.Socket.SendPacket(PacketBuilder.FLAPClose());
             packet.Socket.Close();
             m_BOSPort = bosport;
@@ -398,6 +421,8 @@ namespace Oscar5Plugin
             m_BOSSocket = new FLAPSocket(FLAPSocketType.BOS);
             m_BOSSocket.OnReceivePacket += new FLAPSocket.ReceivePacketHandler(Socket_OnReceivePacket);
             m_BOSSocket.OnDisconnect += new FLAPSocket.DisconnectHandler(Socket_OnDisconnect);
+            lock (m_Cookies)
+                m_Cookies.Add(m_BOSSocket, boscookie);
             m_BOSSocket.Connect(bosip, bosport);
         }
 
@@ -492,16 +517,16 @@ namespace Oscar5Plugin
                 pos += tlvlen;
             }
 
-
-            string bosinfo = tlvserver + ":" + m_BOSPort.ToString();
-
-            m_Cookies.Add(bosinfo, tlvcookie);
-
             switch (service)
             {
                 case 13: // 0x0D
+                    // Two quick joins ask for room navigation twice; a live connection serves both.
+                    if (m_ChatNavSocket != null && m_ChatNavSocket.RawSocket.Connected)
+                        break;
                     m_ChatNavSocket = new FLAPSocket(FLAPSocketType.ChatNavigation);
                     m_ChatNavSocket.OnReceivePacket += new FLAPSocket.ReceivePacketHandler(Socket_OnReceivePacket);
+                    lock (m_Cookies)
+                        m_Cookies.Add(m_ChatNavSocket, tlvcookie);
                     m_ChatNavSocket.Connect(tlvserver, m_BOSPort);
                     break;
                 case 14: // 0x0E
@@ -514,6 +539,8 @@ namespace Oscar5Plugin
                         chatsock.OnReceivePacket += new FLAPSocket.ReceivePacketHandler(Socket_OnReceivePacket);
                         m_ChatSockets.Add(chatsock, chatinfo);
                         chatinfo.Socket = chatsock;
+                        lock (m_Cookies)
+                            m_Cookies.Add(chatsock, tlvcookie);
                         chatsock.Connect(tlvserver, m_BOSPort);
                     }
                     break;
