@@ -25,7 +25,7 @@ namespace Lighthouse.Tests
 
                 bot.Say("opuser", "xaw badword");
                 bot.Hears("Add Wordban » badword");
-                bot.Say("frank", "what a <b>bad</b>word");
+                bot.Say("frank", "what a <b>Bad</b>WORD");
                 bot.Prints(bot.Owner + " bans frank");
                 bot.Hears("[ Ban » frank");
                 bot.Say("opuser", "xunaw badword");

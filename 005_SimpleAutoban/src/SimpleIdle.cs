@@ -173,8 +173,10 @@ namespace SimpleAutoban {
 
         /// <summary>
         /// Runs for every chat message. Absent senders are banned at once without going through the
-        /// queue. Wordban matches are queued. It always returns false.
+        /// queue. Wordban matches are queued. It always returns false. It holds the plug-in's lock,
+        /// as the timer takes from the queues on other threads.
         /// </summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
         public bool ChatMessage_Callback(IChatInfo chatinfo, ref string screenname, ref string message)
         {
             
@@ -212,7 +214,8 @@ namespace SimpleAutoban {
                 {
                     foreach (string s in this.m_Wordbans.Values)
                     {
-                        if (message.Contains(s) == true)
+                        // Wordbans are kept in lower case, so the message is compared in lower case.
+                        if (message.ToLower().Contains(s) == true)
                         {
                             this.BanQueue.Add(screenname);
                             // One match is enough, and the break keeps the sender from being
@@ -229,8 +232,9 @@ namespace SimpleAutoban {
 
         /// <summary>
         /// Runs when a user joins. It checks rules in a fixed order and queues at most one action,
-        /// returning on the first match.
+        /// returning on the first match. Like the message hook, it holds the plug-in's lock.
         /// </summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
         public bool ChatUserJoined_Callback(IChatInfo chatinfo, ref string screenname)
         {
             
@@ -530,7 +534,7 @@ namespace SimpleAutoban {
         /// <summary>
         /// Each tick sends at most one action, and pending kicks always go before pending bans.
         /// Handled items are removed, so nothing is sent twice; ticks come on pool threads, so
-        /// they run one at a time.
+        /// they run one at a time, and the hooks that fill the queues wait for them.
         /// </summary>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
         public void Banpause_event2(object source, ElapsedEventArgs e)
@@ -563,11 +567,12 @@ namespace SimpleAutoban {
 
         #region Plugin Overrides
         /// <summary>
-        /// Closes the settings stream handed over in Load. Load must have run first, or
-        /// m_SettingsFile is null.
+        /// Stops the ban-pause timer and closes the settings stream handed over in Load. Load must
+        /// have run first, or m_SettingsFile is null.
         /// </summary>
         public void Unload()
         {
+            BanPause.Dispose();
             m_SettingsFile.Close();
         }
 
