@@ -25,6 +25,12 @@ namespace Lighthouse.Tests
                 bot.Hears("Info » opuser » Here, Op (by *Internal*), Permissions: help info");
                 bot.Say("opuser", "xban someone");
                 bot.Hears("Error", "opuser does not have permission to use xban");
+
+                bot.Server.Join(bot.ChatRoom, "Mixed Case", null);
+                Wait.For(() => bot.Host.CCOMPlugin.List_Users.ContainsKey("mixedcase") && bot.User("mixedcase").Here, "Mixed Case seen");
+                bot.Server.Leave(bot.ChatRoom, "Mixed Case", null);
+                Wait.For(() => !bot.User("mixedcase").Here, "Mixed Case gone");
+                Assert.DoesNotContain(bot.User("mixedcase"), bot.Host.CCOMPlugin.List_UsersHere);
             }
         }
 

@@ -23,6 +23,8 @@ namespace Lighthouse.Tests
                 var tabs = bot.Host.Window.Tabs.Cast<System.Windows.Forms.TabPage>().Select(t => t.Text);
                 Assert.Equal(new[] { "Autoban", "Bans", "CCOMs", "Console", "Immunes", "Ops", "Test" }, tabs.OrderBy(t => t));
             }
+            string folder = System.IO.Path.GetDirectoryName(typeof(Host).Assembly.Location);
+            Assert.StartsWith("<settings>", System.IO.File.ReadAllText(System.IO.Path.Combine(folder, "Uccom3ishParser.settings")));
         }
 
         [Fact]

@@ -42,8 +42,7 @@ namespace Uccom3ishParser
 			m_Users = new Dictionary<string, IUserInfo>();
 			m_UsersHere = new List<IUserInfo>();
 
-			// Seed an entry under this key. HandleUserJoin looks it up by this key for every new
-			// joiner.
+			// Seed an entry under this key.
 			UserInfo ui = new UserInfo();
 			ui.m_ScreenName = "buttfuck";
 			m_Users.Add("buttfuck", ui as IUserInfo);
@@ -187,7 +186,8 @@ namespace Uccom3ishParser
 								}
 								if (u.Banned)
 								{
-									sb.AppendFormat("Banned (by {0}), ", u.BannedBy.ScreenName);
+									// A ban notice names no banner.
+									sb.AppendFormat("Banned (by {0}), ", u.BannedBy?.ScreenName);
 								}
 								if (u.Immune)
 								{
@@ -372,6 +372,8 @@ namespace Uccom3ishParser
 		// handle a ban
 		public void HandleBan(string screenname)
 		{
+			// Keyed in the normalized form, as HandleUserJoin stores entries.
+			screenname = screenname.ToLower().Replace(" ", "");
 			// An unknown name gets a new entry that is marked banned, so the ban is remembered
 			// before that user is ever seen.
 			if (m_Users.ContainsKey(screenname))
@@ -383,6 +385,7 @@ namespace Uccom3ishParser
 				UserInfo ui = new UserInfo();
 				ui.m_ScreenName = screenname;
 				ui.m_Banned = true;
+				ui.m_Permissions = new List<ICommandInfo>();
 				m_Users.Add(screenname, ui as IUserInfo);
 			}
 		}
@@ -390,6 +393,7 @@ namespace Uccom3ishParser
 		// handle an unban
 		public void HandleUnban(string screenname)
 		{
+			screenname = screenname.ToLower().Replace(" ", "");
 			// An unban for an unknown name changes nothing.
 			if (m_Users.ContainsKey(screenname))
 			{
@@ -470,27 +474,24 @@ namespace Uccom3ishParser
 		// handle a user join
 		public void HandleUserJoin(string screenname)
 		{
+			// Looked up in the normalized form that new entries are keyed by.
+			screenname = screenname.ToLower().Replace(" ", "");
 			// see if we can fetch existing userinfo
 			if (m_Users.ContainsKey(screenname))
 			{
 				((UserInfo)m_Users[screenname]).m_Here = true;
-				// Each join of a known user appends another reference, so two joins without a
-				// leave put the user in the list twice.
-				m_UsersHere.Add(m_Users[screenname]);
+				// Two joins without a leave still list the user once.
+				if (!m_UsersHere.Contains(m_Users[screenname]))
+					m_UsersHere.Add(m_Users[screenname]);
 			}
 			else
 			{
 				UserInfo ui = new UserInfo();
-				// New entries are keyed by the normalized name. The existing-user branch above
-				// looks up the name exactly as given.
+				// New entries are keyed by the normalized name, as the existing-user branch above
+				// looks it up.
 				ui.m_ScreenName = screenname.ToLower().Replace(" ", "");
 				ui.m_Here = true;
-				// A name seen for the first time is recorded as banned, with the seeded entry as
-				// the one who banned it.
-				ui.m_Banned = true;
-				// This needs the entry seeded in the constructor. If that key is missing, the
-				// indexer throws KeyNotFoundException and the join is never recorded.
-				ui.m_BannedBy = m_Users["buttfuck"];
+				// A name seen for the first time is not banned.
 				ui.m_Permissions = new List<ICommandInfo>();
 				m_Users.Add(ui.ScreenName, ui as IUserInfo);
 				m_UsersHere.Add(ui as IUserInfo);
@@ -500,6 +501,7 @@ namespace Uccom3ishParser
 		// handle a user leaving
 		public void HandleUserLeave(string screenname)
 		{
+			screenname = screenname.ToLower().Replace(" ", "");
 			// also, see if we can fetch existing userinfo
 			if (m_Users.ContainsKey(screenname))
 			{

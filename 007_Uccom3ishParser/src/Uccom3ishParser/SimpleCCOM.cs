@@ -123,7 +123,7 @@ namespace Uccom3ishParser
         }
         public string imm
         {
-            get { return imm; }
+            get;
         }
 
         public Version Version
@@ -213,6 +213,7 @@ namespace Uccom3ishParser
         }
         public void Unload()
         {
+            m_BanPause.Dispose();
             m_SettingsFile.Close();
         }
 
@@ -231,6 +232,8 @@ namespace Uccom3ishParser
 
             sw.WriteLine("<user>");
             sw.WriteLine("");
+            // The writer is left open with the stream; what it holds is written out now.
+            sw.Flush();
         }
         //commands
 
@@ -580,9 +583,9 @@ namespace Uccom3ishParser
             UserInfo user = GetOrAddUser(screenname);
             tbans += 1;
             user.m_Banned = true;
-            // A user who is banned again is added to m_Bans a second time. HandleUnban's Remove
-            // takes out only one copy.
-            m_Bans.Add(user);
+            // A user who is banned again stays in m_Bans once, so one unban takes them out.
+            if (!m_Bans.Contains(user))
+                m_Bans.Add(user);
             int numBans = 0;
             foreach (KeyValuePair<string, IUserInfo> kvp in m_Users)
             {
@@ -671,14 +674,15 @@ namespace Uccom3ishParser
         {
             UserInfo user = GetOrAddUser(screenname);
             user.m_Here = true;
-            // A user who joins twice is added to m_UsersHere twice, because List.Add does not
-            // reject duplicates.
-            try { m_UsersHere.Add(user); }
+            // A user who joins twice is still listed once, so one leave takes them out.
+            try { if (!m_UsersHere.Contains(user)) m_UsersHere.Add(user); }
             catch (Exception) { }
         }
 
         public void HandleUserLeave(string screenname)
         {
+            // Keyed as HandleUserJoin keys it (GetOrAddUser).
+            screenname = screenname.ToLower().Replace(" ", "");
             try
             {
                 if (m_Users.ContainsKey(screenname))
@@ -697,7 +701,9 @@ namespace Uccom3ishParser
 
         public void HandleChatLeave(IChatInfo chatinfo, LeaveReason reason)
         {
-            // Leaving the chat clears presence from the list, but each user's Here flag stays set.
+            // Leaving the chat clears presence: the list, and each user's Here flag.
+            foreach (IUserInfo user in m_UsersHere)
+                ((UserInfo)user).m_Here = false;
             m_UsersHere.Clear();
         }
 
@@ -980,7 +986,7 @@ namespace Uccom3ishParser
             // BannedBy is recorded when the ban is queued. The Banned flag is set only later, by
             // HandleBan.
             user.m_BannedBy = bannedby;
-            m_BanQueue.Add(screenname);
+            lock (this) m_BanQueue.Add(screenname);
         }
 
         public void CCOMUnban(string screenname)
@@ -989,28 +995,28 @@ namespace Uccom3ishParser
             if (m_Users.ContainsKey(screenname) && m_Users[screenname].LBanned)
                 m_PluginHost.SendChatMessageByType("<font face=Verdana color=3333FF size=3><Body bgcolor=CCCCCC>[ Lighthouse YCOP Edition » Cannot unban", screenname + " is lock banned", false);
             else
-                m_UnbanQueue.Add(screenname);
+                lock (this) m_UnbanQueue.Add(screenname);
         }
 
         public void CCOMKick(string screenname)
         {
             if (m_Users.ContainsKey(screenname) && m_Users[screenname].Immune)
                 return;
-            m_KickQueue.Add(screenname);
+            lock (this) m_KickQueue.Add(screenname);
         }
 
         public void CCOMKickClear(string screenname)
         {
             if (m_Users.ContainsKey(screenname) && m_Users[screenname].Immune)
                 return;
-            m_KickQueue.Add(screenname);
+            lock (this) m_KickQueue.Add(screenname);
         }
 
         public void CCOMBanClear(string screenname)
         {
             if (m_Users.ContainsKey(screenname) && m_Users[screenname].Immune)
                 return;
-            m_BanQueue.Add(screenname);
+            lock (this) m_BanQueue.Add(screenname);
         }
 
         public void CCOMClose()
@@ -1055,7 +1061,8 @@ namespace Uccom3ishParser
         /// else an unban, else a ban. Kicks therefore always go ahead of unbans, and unbans ahead
         /// of bans. Each loop removes its item and returns at once, so the enumerator never
         /// advances past a changed list. Ticks come on pool threads, one millisecond apart at
-        /// first, so they run one at a time, or a slow send would see its name again.
+        /// first, so they run one at a time, or a slow send would see its name again; the
+        /// commands that queue names take the same lock.
         /// </summary>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
         public void Banpause_event(Object source, ElapsedEventArgs e)

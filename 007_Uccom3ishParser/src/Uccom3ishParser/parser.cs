@@ -42,17 +42,24 @@ namespace Uccom3ishParser
 		public void button1_Click(object sender, EventArgs e)            { /// Fileload
 			
 // Each file is opened and closed first, so a missing one throws FileNotFoundException before any
-// name is added. All four files that the save writes must exist.
-File.OpenRead("OpList.txt").Dispose();	File.OpenRead("LOpList.txt").Dispose();            File.OpenRead("ImmList.txt").Dispose();      File.OpenRead("LImmList.txt").Dispose();
+// name is added. All five files must exist, PermsList.txt included.
+File.OpenRead("OpList.txt").Dispose();	File.OpenRead("LOpList.txt").Dispose();            File.OpenRead("ImmList.txt").Dispose();      File.OpenRead("LImmList.txt").Dispose();     File.OpenRead("PermsList.txt").Dispose();
                 var input   = new StreamReader(Convert.ToString("OpList.txt"));    var input2  = new StreamReader(Convert.ToString("LOpList.txt"));    var input3  = new StreamReader(Convert.ToString("ImmList.txt"));
-                var input4  = new StreamReader(Convert.ToString("LImmList.txt"));
+                var input4  = new StreamReader(Convert.ToString("LImmList.txt"));  var input5  = new StreamReader(Convert.ToString("PermsList.txt"));
                 // Reads until Peek returns -1 at end of file. Blank lines are passed on as names
                 // too.
                 while (input.Peek()  >= 0) { m_CCOMPlugin.CCOMAddOp(       Convert.ToString(input.ReadLine()),  "*Internal*"); }
                 while (input2.Peek() >= 0) { m_CCOMPlugin.CCOMAddLockOp(   Convert.ToString(input2.ReadLine()), "*Internal*"); }
                 while (input3.Peek() >= 0) { m_CCOMPlugin.CCOMAddImmune(   Convert.ToString(input3.ReadLine()), "*Internal*"); }
                 while (input4.Peek() >= 0) { m_CCOMPlugin.CCOMAddLockImmune(Convert.ToString(input4.ReadLine()), "*Internal*"); }
-                input.Dispose(); input2.Dispose(); input3.Dispose(); input4.Dispose();
+                // Each PermsList.txt line is an op's name, then the words of the commands they may
+                // use; those are the op's permissions again.
+                while (input5.Peek() >= 0)
+                {
+                    string[] perms = input5.ReadLine().Split(' ');
+                    m_CCOMPlugin.GetUser(perms[0]).m_Permissions = m_CCOMPlugin.m_Commands.FindAll(c => Array.IndexOf(perms, c.Command, 1) > 0).ConvertAll<ICommandInfo>(c => c);
+                }
+                input.Dispose(); input2.Dispose(); input3.Dispose(); input4.Dispose(); input5.Dispose();
                 // Rebuilds the lists from m_Users so the loaded entries appear.
                 UpdateUI();
 		}
@@ -68,13 +75,23 @@ File.OpenRead("OpList.txt").Dispose();	File.OpenRead("LOpList.txt").Dispose();  
 		}
 		/// <summary>
 		/// Each list is rewritten from scratch because append is false. It is written one entry per
-		/// line via ToString, the same one-name-per-line form the load reads.
+		/// line via ToString, the same one-name-per-line form the load reads; PermsList.txt has a
+		/// line for each op: the name, then the words of the op's commands.
 		/// </summary>
 		public void buttonsave_Click(object sender, EventArgs e)        { /// Save
 	using (StreamWriter input   = new StreamWriter("ImmList.txt" ,false))        { foreach (var item in m_CCOMPlugin.ListImmunes                                                     ) { input.WriteLine (item); } } 
                {StreamWriter input2  = new StreamWriter("LImmList.txt",false); try{ foreach (var item in m_CCOMPlugin.ListLockImmunes                                                 ) { input2.WriteLine(item); } }finally{ if (input2 != null) ((IDisposable)input2).Dispose(); } } 
                {StreamWriter input3  = new StreamWriter("OpList.txt"  ,false); try{ foreach (var item in m_CCOMPlugin.ListOps                                                         ) { input3.WriteLine(item); } }finally{ if (input3 != null) ((IDisposable)input3).Dispose(); } } 
                {StreamWriter input4  = new StreamWriter("LOpList.txt" ,false); try{ foreach (var item in m_CCOMPlugin.ListLockOps                                                     ) { input4.WriteLine(item); } }finally{ if (input4 != null) ((IDisposable)input4).Dispose(); } } 
+               using (StreamWriter input5 = new StreamWriter("PermsList.txt", false))
+                   foreach (var item in m_CCOMPlugin.ListOps)
+                   {
+                       UserInfo op = m_CCOMPlugin.GetUser(item);
+                       input5.Write(op.ScreenName);
+                       foreach (ICommandInfo command in op.Permissions)
+                           input5.Write(" " + command.Command);
+                       input5.WriteLine();
+                   }
 		}
 		
 		/// <summary>
@@ -208,8 +225,8 @@ File.OpenRead("OpList.txt").Dispose();	File.OpenRead("LOpList.txt").Dispose();  
 
 		private void buttonDefaultPerms_Click(object sender, EventArgs e)
 		{
-			var form = new FormDefaultPerms(m_CCOMPlugin);
-			form.ShowDialog();
+			using (var form = new FormDefaultPerms(m_CCOMPlugin))
+				form.ShowDialog();
 		}
 
 		/// <summary>
@@ -508,7 +525,9 @@ File.OpenRead("OpList.txt").Dispose();	File.OpenRead("LOpList.txt").Dispose();  
 		
 		void listCommands_SelectedIndexChanged(object sender, EventArgs e)
 		{
-			
+			// Clearing the list in UpdateUI leaves no row selected.
+			if (listCommands.SelectedItem == null)
+				return;
 			var command = (CommandInfo)((ListItem)listCommands.SelectedItem).Tag;
 			textName.Text = command.Name;
 			textCommand.Text = command.Command;
@@ -520,6 +539,9 @@ File.OpenRead("OpList.txt").Dispose();	File.OpenRead("LOpList.txt").Dispose();  
 		}
 		void buttonSave_Click(object sender, EventArgs e)
 		{
+			// There is nothing to save until a command is selected in the list.
+			if (m_SelectedCommand == null)
+				return;
 			// Lower-cases the text and strips spaces before validating, e.g. "Ban User" becomes
 			// "banuser". The box is updated so the stored form is what is shown.
 			textCommand.Text = textCommand.Text.ToLower().Replace(" ", "");
