@@ -32,8 +32,8 @@ namespace LHVoteban {
             // The settings file is closed unread; this plugin keeps no settings.
             settingsfile.Close();
             m_PluginHost = host;
-            m_PluginHost.RegisterCommand("VotebanEnabled", "votebanenabled", "Enables/disables voteban", (IPlugin)this, new CommandCallback(CCOM_Callback));                   
-            m_PluginHost.RegisterChatMessageHook((IPlugin)this, new ChatMessageCallback(ChatMessage_Callback));                      
+            m_PluginHost.RegisterCommand("VotebanEnabled", "votebanenabled", "Enables/disables voteban", this, new CommandCallback(CCOM_Callback));                   
+            m_PluginHost.RegisterChatMessageHook(this, new ChatMessageCallback(ChatMessage_Callback));                      
             m_Loaded = true;
             // Background loop runs until Unload clears m_Loaded, sampling present users every 5
             // seconds.

@@ -46,11 +46,11 @@ namespace Oscar5Plugin
         /// </summary>
         internal bool m_OwnershipAquired = false;
 
-        public ChatInfo(Plugin @oscar5, string name, ushort exchange)
+        public ChatInfo(Plugin oscar5, string name, ushort exchange)
         {
             m_Name = name;
             m_Exchange = exchange;
-            m_Oscar5 = @oscar5;
+            m_Oscar5 = oscar5;
         }
 
         #region IChatInfo Members

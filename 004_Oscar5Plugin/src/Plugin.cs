@@ -497,10 +497,6 @@ namespace Oscar5Plugin
                 switch (tlvid)
                 {
                     case 0x0001:
-                        if (tlvlen >= 2)
-                        {
-                            int count = Tools.GetWord(packet.Data, pos);
-                        }
                         break;
                     case 0x000D:
                         if (tlvlen >= 2)

@@ -173,7 +173,7 @@ namespace Oscar5Plugin
                     // When limited, no packet is released until the clear time passes; after that,
                     // one packet goes out every pause.
                     PacketTimer.Change(time_to_clear, pause);
-                    ClearTimer.Change(time_to_clear, -1);
+                    ClearTimer.Change(time_to_clear, Timeout.Infinite);
                 }
                 else if (CurrentLevel < AlertLevel)
                 {
@@ -190,7 +190,7 @@ namespace Oscar5Plugin
                     // When alerted, packets start going out after one pause, without waiting for
                     // the level to clear.
                     PacketTimer.Change(pause, pause);
-                    ClearTimer.Change(time_to_clear, -1);
+                    ClearTimer.Change(time_to_clear, Timeout.Infinite);
                 }
                 else
                 {
@@ -220,7 +220,7 @@ namespace Oscar5Plugin
                     {
                         // Disable timer, nothing to do if we are not limited
 
-                        PacketTimer.Change(-1, -1);
+                        PacketTimer.Change(Timeout.Infinite, Timeout.Infinite);
                         PacketTimerEnabled = false;
                     }
                 }
