@@ -22,18 +22,18 @@ namespace SimpleAutoban {
         public FileStream m_SettingsFile;
         /// <summary>
         /// Each rule dictionary maps a value to itself, so ContainsKey gives a quick duplicate
-        /// check. The matching list (Abs, Pabs, Aks, Aws) is added to and removed from in step with
-        /// it.
+        /// check. The matching list (ListAutobans, ListPartialAutobans, ListAutokicks, ListWordbans)
+        /// is added to and removed from in step with it.
         /// </summary>
         public Dictionary<string, string> m_Autobans;
         public Dictionary<string, string> m_PartialAutobans;
         public Dictionary<string, string> m_Autokicks;
         public Dictionary<string, string> m_PartialAutokicks;
         public Dictionary<string, string> m_Wordbans;
-        public List<string> Abs;
-        public List<string> Pabs;
-        public List<string> Aks;
-        public List<string> Aws;
+        public List<string> ListAutobans;
+        public List<string> ListPartialAutobans;
+        public List<string> ListAutokicks;
+        public List<string> ListWordbans;
 
         //refs
         public PanelAutoban m_Panel;
@@ -65,13 +65,13 @@ namespace SimpleAutoban {
             BanPause = new System.Timers.Timer();
             this.BanPause.Interval = 0.001;
             this.BanPause.Start();
-            this.BanPause.Elapsed += new ElapsedEventHandler(this.Banpause_event2);
+            this.BanPause.Elapsed += new ElapsedEventHandler(this.Banpause_event);
             this.BanQueue = new List<string>();
             this.KickQueue = new List<string>();
-            this.Abs = new List<string>();
-            this.Pabs = new List<string>();
-            this.Aks = new List<string>();
-            this.Aws = new List<string>();
+            this.ListAutobans = new List<string>();
+            this.ListPartialAutobans = new List<string>();
+            this.ListAutokicks = new List<string>();
+            this.ListWordbans = new List<string>();
         }
 
         #region Functions
@@ -145,10 +145,9 @@ namespace SimpleAutoban {
 
                         if (arg.Length > 0)
                         {
-                            bp2 = Convert.ToDouble(arg);
                             // The argument is in seconds and the timer needs milliseconds, so
                             // "2.5" becomes an interval of 2500 ms.
-                            UserPause = bp2 * 1000;
+                            UserPause = Convert.ToDouble(arg) * 1000;
                             BanPause.Interval = UserPause;
                             m_PluginHost.SendChatMessageByType("<font face=Verdana color=3333FF size=3><Body bgcolor=CCCCCC>[ AutoBan Pause", UserPause / 1000 + " second(s)");
                         }
@@ -186,9 +185,9 @@ namespace SimpleAutoban {
 
 
             IUserInfo uinfo=null;
-            bool flag = m_PluginHost.CCOMPlugin.List_Users.TryGetValue(screenname, out uinfo);
+            bool found = m_PluginHost.CCOMPlugin.List_Users.TryGetValue(screenname, out uinfo);
 
-            if (flag == false)
+            if (found == false)
             {
                 // This ban is sent directly and skips both the queue and the immunity check.
                 this.m_PluginHost.SendBan(screenname); //We didnt find user info which means the user isn't in the room.  Ghosting.
@@ -208,9 +207,9 @@ namespace SimpleAutoban {
                 // written back through the ref parameter.
                 message = Regex.Replace(message, "<(.|\\n)*?>", string.Empty);
 
-                // If the lookup failed, uinfo is null. The flag test short-circuits before Immune
-                // is read, so users not found are never treated as immune.
-                if (!(flag == true && uinfo.Immune == true))
+                // If the lookup failed, uinfo is null. The test of found short-circuits before
+                // Immune is read, so users not found are never treated as immune.
+                if (!(found == true && uinfo.Immune == true))
                 {
                     foreach (string s in this.m_Wordbans.Values)
                     {
@@ -320,13 +319,13 @@ namespace SimpleAutoban {
                 {
                     if (!m_PartialAutobans.ContainsKey(autoban))
                     {
-                        this.Pabs.Add(autoban);
+                        this.ListPartialAutobans.Add(autoban);
                         m_PartialAutobans.Add(autoban, autoban);
                         m_PluginHost.SendChatMessageByType("<font face=Verdana color=3333FF size=3><Body bgcolor=CCCCCC>[ Lighthouse QUAROVIK Edition » Add Autoban", "*" + autoban,true);
                     }
                     else
                     {
-                        m_PluginHost.SendChatMessageByType("<font face=Verdana color=3333FF size=3><Body bgcolor=CCCCCC>[ Lighthouse QUAROVIK Edition » Error » Cannot add autoban", autoban.ToString() + " is already an autoban",true);
+                        m_PluginHost.SendChatMessageByType("<font face=Verdana color=3333FF size=3><Body bgcolor=CCCCCC>[ Lighthouse QUAROVIK Edition » Error » Cannot add autoban", autoban + " is already an autoban",true);
                     }
                 }
                 else
@@ -341,12 +340,12 @@ namespace SimpleAutoban {
                     if (!m_Autobans.ContainsKey(autoban))
                     {
                         m_Autobans.Add(autoban, autoban);
-                        this.Abs.Add(autoban);
+                        this.ListAutobans.Add(autoban);
                         m_PluginHost.SendChatMessageByType("<font face=Verdana color=3333FF size=3><Body bgcolor=CCCCCC>[ Lighthouse QUAROVIK Edition » Add Autoban" ,autoban,true);
                     }
                     else
                     {
-                        m_PluginHost.SendChatMessageByType("<font face=Verdana color=3333FF size=3><Body bgcolor=CCCCCC>[ Lighthouse QUAROVIK Edition » Error » Cannot add autoban", autoban.ToString() + " is already an autoban",true);
+                        m_PluginHost.SendChatMessageByType("<font face=Verdana color=3333FF size=3><Body bgcolor=CCCCCC>[ Lighthouse QUAROVIK Edition » Error » Cannot add autoban", autoban + " is already an autoban",true);
                     }
                 }
                 else
@@ -388,12 +387,12 @@ namespace SimpleAutoban {
                     if (!m_Autokicks.ContainsKey(autokick))
                     {
                         m_Autokicks.Add(autokick, autokick);
-                        this.Aks.Add(autokick);
+                        this.ListAutokicks.Add(autokick);
                         m_PluginHost.SendChatMessageByType("<font face=Verdana color=3333FF size=3><Body bgcolor=CCCCCC>[ Lighthouse QUAROVIK Edition » Add Autokick",autokick,true);
                     }
                     else
                     {
-                        m_PluginHost.SendChatMessageByType("<font face=Verdana color=3333FF size=3><Body bgcolor=CCCCCC>[ Lighthouse QUAROVIK Edition » Error » Cannot add autokick", autokick.ToString() + " is already an autokick",true);
+                        m_PluginHost.SendChatMessageByType("<font face=Verdana color=3333FF size=3><Body bgcolor=CCCCCC>[ Lighthouse QUAROVIK Edition » Error » Cannot add autokick", autokick + " is already an autokick",true);
                     }
                 }
                 else
@@ -415,7 +414,7 @@ namespace SimpleAutoban {
                 if (m_Autokicks.ContainsKey(autokick))
                 {
                     m_Autokicks.Remove(autokick);
-                    this.Aks.Remove(autokick);
+                    this.ListAutokicks.Remove(autokick);
                     m_PluginHost.SendChatMessageByType("<font face=Verdana color=3333FF size=3><Body bgcolor=CCCCCC>[ Lighthouse QUAROVIK Edition » Remove Autokick", autokick);
                 }
                 else
@@ -443,7 +442,7 @@ namespace SimpleAutoban {
                 {
                     if (m_PartialAutobans.ContainsKey(autoban))
                     {
-                        Pabs.Remove(autoban);
+                        ListPartialAutobans.Remove(autoban);
                         m_PartialAutobans.Remove(autoban);
                         m_PluginHost.SendChatMessageByType("<font face=Verdana color=3333FF size=3><Body bgcolor=CCCCCC>[ Lighthouse QUAROVIK Edition » Remove Partial Autoban", "*" + autoban);
                     }
@@ -463,7 +462,7 @@ namespace SimpleAutoban {
                 {
                     if (m_Autobans.ContainsKey(autoban))
                     {
-                        Abs.Remove(autoban);
+                        ListAutobans.Remove(autoban);
                         m_Autobans.Remove(autoban);
                         m_PluginHost.SendChatMessageByType("<font face=Verdana color=3333FF size=3><Body bgcolor=CCCCCC>[ Lighthouse QUAROVIK Edition » Remove Autoban", autoban);
                     }
@@ -487,12 +486,12 @@ namespace SimpleAutoban {
                 if (!m_Wordbans.ContainsKey(wordban))
                 {
                     m_Wordbans.Add(wordban, wordban);
-                    this.Aws.Add(wordban);
+                    this.ListWordbans.Add(wordban);
                     m_PluginHost.SendChatMessageByType("<font face=Verdana color=3333FF size=3><Body bgcolor=CCCCCC>[ Lighthouse QUAROVIK Edition » Add Wordban", wordban);
                 }
                 else
                 {
-                    m_PluginHost.SendChatMessageByType("<font face=Verdana color=3333FF size=3><Body bgcolor=CCCCCC>[ Lighthouse QUAROVIK Edition » Error » Cannot add wordban", wordban.ToString() + " is already a wordban");
+                    m_PluginHost.SendChatMessageByType("<font face=Verdana color=3333FF size=3><Body bgcolor=CCCCCC>[ Lighthouse QUAROVIK Edition » Error » Cannot add wordban", wordban + " is already a wordban");
                 }
             }
             else
@@ -510,7 +509,7 @@ namespace SimpleAutoban {
                 if (m_Wordbans.ContainsKey(wordban))
                 {
                     m_Wordbans.Remove(wordban);
-                    this.Aws.Remove(wordban);
+                    this.ListWordbans.Remove(wordban);
                     m_PluginHost.SendChatMessageByType("<font face=Verdana color=3333FF size=3><Body bgcolor=CCCCCC>[ Lighthouse QUAROVIK Edition » Remove Wordban", wordban);
                 }
                 else
@@ -524,7 +523,6 @@ namespace SimpleAutoban {
             }
         }
 
-        private double bp2;
         private double UserPause = 1.0;
         private Timer BanPause;
         public List<string> BanQueue;
@@ -537,25 +535,25 @@ namespace SimpleAutoban {
         /// they run one at a time, and the hooks that fill the queues wait for them.
         /// </summary>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
-        public void Banpause_event2(object source, ElapsedEventArgs e)
+        public void Banpause_event(object source, ElapsedEventArgs e)
         {
 
             // Only the ban-pause timer drives the queues.
             if (source == this.BanPause)
             {
-                foreach (string cent in this.KickQueue)
+                foreach (string screenname in this.KickQueue)
                 {
-                    this.m_PluginHost.SendKick(cent);
+                    this.m_PluginHost.SendKick(screenname);
                     // Returning right after Remove matters. Carrying on with the foreach after
                     // changing the list would throw InvalidOperationException.
-                    this.KickQueue.Remove(cent);
+                    this.KickQueue.Remove(screenname);
                     return;
                 }
 
-                foreach (string cent in this.BanQueue)
+                foreach (string screenname in this.BanQueue)
                 {
-                    this.m_PluginHost.SendBan(cent);
-                    this.BanQueue.Remove(cent);
+                    this.m_PluginHost.SendBan(screenname);
+                    this.BanQueue.Remove(screenname);
                     return;
                 }
             }
