@@ -26,7 +26,6 @@ namespace Uccom3ishParser
         private Timer m_BanPause;
         private int tbans = 0;
         private int tkicks = 0;
-        private double bp = 0f;
         private FileStream m_SettingsFile;
 
         /*Autobanning/kicking*/
@@ -240,12 +239,12 @@ namespace Uccom3ishParser
 
         private void DoCCOMSingleArg(ICommandInfo commandinfo, IUserInfo userinfo, string args)
         {
-            string args2 = args.ToLower().Replace(" ", "");
+            string normalizedArgs = args.ToLower().Replace(" ", "");
             switch (commandinfo.Name)
             {
                 case "Help":
                     {
-                        if (args2.Length < 1)
+                        if (normalizedArgs.Length < 1)
                         {
                             StringBuilder sb = new StringBuilder();
                             //Append the command list to the message
@@ -265,7 +264,7 @@ namespace Uccom3ishParser
                             //search for command and show it's message
                             foreach (ICommandInfo command in userinfo.Permissions)
                             {
-                                if (command.Enabled && command.Command == args2)
+                                if (command.Enabled && command.Command == normalizedArgs)
                                 {
                                     // The help text holds {0}, which is filled with the command
                                     // text.
@@ -273,33 +272,33 @@ namespace Uccom3ishParser
                                     return;
                                 }
                             }
-                            m_PluginHost.SendChatMessageByType("<font face=Verdana color=3333FF size=3><Body bgcolor=CCCCCC>[ Lighthouse YCOP Edition » Error", string.Format("Command \"{0}\" does not exist", args2), false);
+                            m_PluginHost.SendChatMessageByType("<font face=Verdana color=3333FF size=3><Body bgcolor=CCCCCC>[ Lighthouse YCOP Edition » Error", string.Format("Command \"{0}\" does not exist", normalizedArgs), false);
                         }
                         break;
                     }
                 case "UserInfo":
                     {
-                        if (args2.Length < 1)
-                            args2 = userinfo.ScreenName;
-                        if (args2.Length > 0)
+                        if (normalizedArgs.Length < 1)
+                            normalizedArgs = userinfo.ScreenName;
+                        if (normalizedArgs.Length > 0)
                         {
                             //complete the sn. search all users here for a substring
-                            string tempsn2 = args2;
+                            string uiUser = normalizedArgs;
                             foreach (IUserInfo tempuser in m_UsersHere)
                             {
                                 // Completes a partial name against present users first. The result
                                 // must then exist in m_Users, or the not-found message is sent.
-                                if (tempsn2 == tempuser.ScreenName || tempuser.ScreenName.Contains(tempsn2))
+                                if (uiUser == tempuser.ScreenName || tempuser.ScreenName.Contains(uiUser))
                                 {
-                                    tempsn2 = tempuser.ScreenName;
+                                    uiUser = tempuser.ScreenName;
                                     break;
                                 }
                             }
 
-                            if (m_Users.ContainsKey(tempsn2))
+                            if (m_Users.ContainsKey(uiUser))
                             {
-                                IUserInfo user = m_Users[tempsn2];
-                                if (user.ScreenName == args2 || user.ScreenName.Contains(args2))
+                                IUserInfo user = m_Users[uiUser];
+                                if (user.ScreenName == normalizedArgs || user.ScreenName.Contains(normalizedArgs))
                                 {
                                     StringBuilder sb = new StringBuilder();
                                     if (user.Here)
@@ -341,36 +340,36 @@ namespace Uccom3ishParser
                                 // without sending any reply.
                                 return;
                             }
-                            m_PluginHost.SendChatMessageByType("<font face=Verdana color=3333FF size=3><Body bgcolor=CCCCCC>[ Lighthouse YCOP Edition » Error", string.Format("User {0} not found", tempsn2), false);
+                            m_PluginHost.SendChatMessageByType("<font face=Verdana color=3333FF size=3><Body bgcolor=CCCCCC>[ Lighthouse YCOP Edition » Error", string.Format("User {0} not found", uiUser), false);
                         }
                         break;
                     }
                 case "SetPermissions":
                     {
-                        if (args2.Length > 0)
+                        if (normalizedArgs.Length > 0)
                         {
                             // The raw arguments are split on single spaces. Each permission token
                             // must start with '+' or '-', or it is ignored. An empty token from
                             // double spaces makes the indexing throw.
-                            string[] temp2 = args.ToLower().Split(" ".ToCharArray());
-                            if (temp2.Length >= 2)
+                            string[] spArgs = args.ToLower().Split(" ".ToCharArray());
+                            if (spArgs.Length >= 2)
                             {
-                                temp2[0] = CompleteSN(temp2[0]);
+                                spArgs[0] = CompleteSN(spArgs[0]);
 
-                                if (m_Users.ContainsKey(temp2[0]) && m_Users[temp2[0]].Op)
+                                if (m_Users.ContainsKey(spArgs[0]) && m_Users[spArgs[0]].Op)
                                 {
-                                    for (int i = 1; i < temp2.Length; i++)
+                                    for (int i = 1; i < spArgs.Length; i++)
                                     {
                                         // "+all" grants every command and "-all" takes every one
                                         // away.
-                                        if (temp2[i].Substring(1) == "all")
-                                            CCOMSetPermissions(temp2[0], temp2[i][0] == '+');
-                                        else if (temp2[i][0] == '-') CCOMSetPermission(temp2[0], temp2[i].Substring(1), false);
-                                        else if (temp2[i][0] == '+') CCOMSetPermission(temp2[0], temp2[i].Substring(1), true);
+                                        if (spArgs[i].Substring(1) == "all")
+                                            CCOMSetPermissions(spArgs[0], spArgs[i][0] == '+');
+                                        else if (spArgs[i][0] == '-') CCOMSetPermission(spArgs[0], spArgs[i].Substring(1), false);
+                                        else if (spArgs[i][0] == '+') CCOMSetPermission(spArgs[0], spArgs[i].Substring(1), true);
                                     }
                                 }
                                 else
-                                    m_PluginHost.SendChatMessageByType("<font face=Verdana color=3333FF size=3><Body bgcolor=CCCCCC>[ Error » Unable to set permissions", string.Format("{0} is not an op", temp2[0]), true);
+                                    m_PluginHost.SendChatMessageByType("<font face=Verdana color=3333FF size=3><Body bgcolor=CCCCCC>[ Error » Unable to set permissions", string.Format("{0} is not an op", spArgs[0]), true);
                             }
                             else
                                 m_PluginHost.SendChatMessageByType("<font face=Verdana color=3333FF size=3><Body bgcolor=CCCCCC>[ Lighthouse YCOP Edition » Error", "Unable to set permissions » not enough arguments", false);
@@ -412,7 +411,6 @@ namespace Uccom3ishParser
             // Commas separate several names. Spaces are removed before splitting, so "a b, c"
             // becomes the two names "ab" and "c". Each name then runs the switch once.
             string[] sns = args.ToLower().Replace(" ", "").Split(",".ToCharArray());
-            string args2 = args.ToLower().Replace(" ", "");
             foreach (string sn in sns)
             {
                 switch (commandinfo.Name)
@@ -423,8 +421,7 @@ namespace Uccom3ishParser
                             // example, "xbp 2.5" gives a 2500 ms interval. Text that is not a
                             // number throws, and the callback's catch in HandleMessage reports it.
                             // Zero or a negative value makes the Interval setter throw.
-                            bp = Convert.ToDouble(sn);
-                            m_UserPause = bp * 1000;
+                            m_UserPause = Convert.ToDouble(sn) * 1000;
                             m_BanPause.Interval = m_UserPause;
                             m_PluginHost.SendChatMessageByType("<font face=Verdana color=3333FF size=3><Body bgcolor=CCCCCC>[ Lighthouse YCOP Edition » Ban Pause", (m_UserPause / 1000) + " second(s)", false);
                             break;
@@ -854,29 +851,29 @@ namespace Uccom3ishParser
             if (m_Users.ContainsKey(screenname) && m_Users[screenname].Op)
             {
                 StringBuilder sb = new StringBuilder();
-                UserInfo user2 = (UserInfo)m_Users[screenname];
+                UserInfo user = (UserInfo)m_Users[screenname];
                 // Finds the command by its text. A '+' adds it if missing, a '-' removes it if
                 // present, otherwise it does nothing. The reply lists only what changed.
                 foreach (CommandInfo c in m_Commands)
                 {
                     if (c.Command == command)
                     {
-                        if (allowed && !user2.m_Permissions.Contains(c))
+                        if (allowed && !user.m_Permissions.Contains(c))
                         {
-                            user2.m_Permissions.Add(c);
+                            user.m_Permissions.Add(c);
                             sb.Append("+" + c.Command + " ");
                             break;
                         }
-                        else if (!allowed && user2.m_Permissions.Contains(c))
+                        else if (!allowed && user.m_Permissions.Contains(c))
                         {
-                            user2.m_Permissions.Remove(c);
+                            user.m_Permissions.Remove(c);
                             sb.Append("-" + c.Command + " ");
                             break;
                         }
                         break;
                     }
                 }
-                m_PluginHost.SendChatMessageByType("<font face=Verdana color=3333FF size=3><Body bgcolor=CCCCCC>[ Lighthouse YCOP Edition » Set Permissions » " + user2.ScreenName, sb.ToString(), false);
+                m_PluginHost.SendChatMessageByType("<font face=Verdana color=3333FF size=3><Body bgcolor=CCCCCC>[ Lighthouse YCOP Edition » Set Permissions » " + user.ScreenName, sb.ToString(), false);
             }
             else
                 m_PluginHost.SendChatMessageByType("<font face=Verdana color=3333FF size=3><Body bgcolor=CCCCCC>[ Lighthouse YCOP Edition » Error » Cannot set permissions", string.Format("{0} is not an op", screenname), false);
@@ -887,18 +884,18 @@ namespace Uccom3ishParser
             if (m_Users.ContainsKey(screenname) && m_Users[screenname].Op)
             {
                 StringBuilder sb = new StringBuilder();
-                UserInfo user2 = (UserInfo)m_Users[screenname];
+                UserInfo user = (UserInfo)m_Users[screenname];
                 // Every command is granted, or every one taken away.
                 foreach (CommandInfo c in m_Commands)
                 {
-                    if (allowed && !user2.m_Permissions.Contains(c))
+                    if (allowed && !user.m_Permissions.Contains(c))
                     {
-                        user2.m_Permissions.Add(c);
+                        user.m_Permissions.Add(c);
                         sb.Append("+" + c.Command + " ");
                     }
-                    else if (!allowed && user2.m_Permissions.Contains(c))
+                    else if (!allowed && user.m_Permissions.Contains(c))
                     {
-                        user2.m_Permissions.Remove(c);
+                        user.m_Permissions.Remove(c);
                     }
                 }
                 m_PluginHost.SendChatMessageByType("<font face=Verdana color=3333FF size=3><Body bgcolor=CCCCCC>[ Lighthouse YCOP Edition", "Set Permissions » All", false);
