@@ -53,13 +53,13 @@ namespace Lighthouse.Tests
                 using (var bot = new Bot().Start())
                 {
                     PanelOps panel = Ops(bot);
-                    panel.button1_Click(null, EventArgs.Empty);
+                    panel.buttonLoad_Click(null, EventArgs.Empty);
                     Assert.True(bot.User("alpha").Op && bot.User("alpha").LOp);
                     Assert.True(bot.User("beta").Immune && bot.User("beta").LImmune);
                     Assert.Equal(new[] { "help", "info", "xban" }, bot.User("alpha").Permissions.Select(c => c.Command).OrderBy(c => c));
 
                     ((ListBox)Find(panel, "listBoxOps")).SelectedIndex = 0;
-                    Click(panel, "button2");
+                    Click(panel, "buttonSelectAllPerms");
                     Assert.Equal(bot.Host.CCOMPlugin.List_Commands.Count, bot.User("alpha").Permissions.Count);
                 }
             }

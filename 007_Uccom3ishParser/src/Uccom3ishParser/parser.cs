@@ -19,7 +19,7 @@ namespace Uccom3ishParser
 		private System.Windows.Forms.ListBox listBoxLockOps;
 		private System.Windows.Forms.TextBox textBoxAddOp;
 		private System.Windows.Forms.Label labelPerm;
-		private System.Windows.Forms.CheckedListBox checkedlistBoxLockOps;
+		private System.Windows.Forms.CheckedListBox checkedListBoxPerms;
 		private System.Windows.Forms.Button buttonDefaultPerms;
 		private System.Windows.Forms.Button buttonsave;
 		private System.Windows.Forms.ContextMenuStrip contextMenuStrip1;
@@ -28,8 +28,8 @@ namespace Uccom3ishParser
 		private System.Windows.Forms.TextBox textBoxAddLockOp;
 		private System.Windows.Forms.ToolStripMenuItem removeToolStripMenuItem1;
 		private System.Windows.Forms.Label labelLockOps;
-		private System.Windows.Forms.Button button1;
-		private System.Windows.Forms.Button button2;
+		private System.Windows.Forms.Button buttonLoad;
+		private System.Windows.Forms.Button buttonSelectAllPerms;
 
 		public PanelOps(SimpleCCOM ccomplugin)
 		{
@@ -39,27 +39,28 @@ namespace Uccom3ishParser
 		}
 		
 	
-		public void button1_Click(object sender, EventArgs e)            { /// Fileload
+		public void buttonLoad_Click(object sender, EventArgs e)
+		{
 			
 // Each file is opened and closed first, so a missing one throws FileNotFoundException before any
 // name is added. All five files must exist, PermsList.txt included.
 File.OpenRead("OpList.txt").Dispose();	File.OpenRead("LOpList.txt").Dispose();            File.OpenRead("ImmList.txt").Dispose();      File.OpenRead("LImmList.txt").Dispose();     File.OpenRead("PermsList.txt").Dispose();
-                var input   = new StreamReader(Convert.ToString("OpList.txt"));    var input2  = new StreamReader(Convert.ToString("LOpList.txt"));    var input3  = new StreamReader(Convert.ToString("ImmList.txt"));
-                var input4  = new StreamReader(Convert.ToString("LImmList.txt"));  var input5  = new StreamReader(Convert.ToString("PermsList.txt"));
+                var opList   = new StreamReader("OpList.txt");    var lOpList  = new StreamReader("LOpList.txt");    var immList  = new StreamReader("ImmList.txt");
+                var lImmList = new StreamReader("LImmList.txt");  var permsList = new StreamReader("PermsList.txt");
                 // Reads until Peek returns -1 at end of file. Blank lines are passed on as names
                 // too.
-                while (input.Peek()  >= 0) { m_CCOMPlugin.CCOMAddOp(       Convert.ToString(input.ReadLine()),  "*Internal*"); }
-                while (input2.Peek() >= 0) { m_CCOMPlugin.CCOMAddLockOp(   Convert.ToString(input2.ReadLine()), "*Internal*"); }
-                while (input3.Peek() >= 0) { m_CCOMPlugin.CCOMAddImmune(   Convert.ToString(input3.ReadLine()), "*Internal*"); }
-                while (input4.Peek() >= 0) { m_CCOMPlugin.CCOMAddLockImmune(Convert.ToString(input4.ReadLine()), "*Internal*"); }
+                while (opList.Peek()   >= 0) { m_CCOMPlugin.CCOMAddOp(        opList.ReadLine(),   "*Internal*"); }
+                while (lOpList.Peek()  >= 0) { m_CCOMPlugin.CCOMAddLockOp(    lOpList.ReadLine(),  "*Internal*"); }
+                while (immList.Peek()  >= 0) { m_CCOMPlugin.CCOMAddImmune(    immList.ReadLine(),  "*Internal*"); }
+                while (lImmList.Peek() >= 0) { m_CCOMPlugin.CCOMAddLockImmune(lImmList.ReadLine(), "*Internal*"); }
                 // Each PermsList.txt line is an op's name, then the words of the commands they may
                 // use; those are the op's permissions again.
-                while (input5.Peek() >= 0)
+                while (permsList.Peek() >= 0)
                 {
-                    string[] perms = input5.ReadLine().Split(' ');
+                    string[] perms = permsList.ReadLine().Split(' ');
                     m_CCOMPlugin.GetUser(perms[0]).m_Permissions = m_CCOMPlugin.m_Commands.FindAll(c => Array.IndexOf(perms, c.Command, 1) > 0).ConvertAll<ICommandInfo>(c => c);
                 }
-                input.Dispose(); input2.Dispose(); input3.Dispose(); input4.Dispose(); input5.Dispose();
+                opList.Dispose(); lOpList.Dispose(); immList.Dispose(); lImmList.Dispose(); permsList.Dispose();
                 // Rebuilds the lists from m_Users so the loaded entries appear.
                 UpdateUI();
 		}
@@ -67,10 +68,10 @@ File.OpenRead("OpList.txt").Dispose();	File.OpenRead("LOpList.txt").Dispose();  
 		/// Each SetItemChecked raises ItemCheck, so with an op selected this grants that op every
 		/// command.
 		/// </summary>
-		public void button2_Click(object sender, EventArgs e)           { /// Checked lock Ops
-				foreach(var item in checkedlistBoxLockOps.Items) {
-					var opinfo = (ListItem)item;
-					checkedlistBoxLockOps.SetItemChecked(checkedlistBoxLockOps.Items.IndexOf(opinfo), true);
+		public void buttonSelectAllPerms_Click(object sender, EventArgs e)
+		{
+				foreach(var item in checkedListBoxPerms.Items) {
+					checkedListBoxPerms.SetItemChecked(checkedListBoxPerms.Items.IndexOf(item), true);
 				 }
 		}
 		/// <summary>
@@ -78,19 +79,20 @@ File.OpenRead("OpList.txt").Dispose();	File.OpenRead("LOpList.txt").Dispose();  
 		/// line via ToString, the same one-name-per-line form the load reads; PermsList.txt has a
 		/// line for each op: the name, then the words of the op's commands.
 		/// </summary>
-		public void buttonsave_Click(object sender, EventArgs e)        { /// Save
-	using (StreamWriter input   = new StreamWriter("ImmList.txt" ,false))        { foreach (var item in m_CCOMPlugin.ListImmunes                                                     ) { input.WriteLine (item); } } 
-               {StreamWriter input2  = new StreamWriter("LImmList.txt",false); try{ foreach (var item in m_CCOMPlugin.ListLockImmunes                                                 ) { input2.WriteLine(item); } }finally{ if (input2 != null) ((IDisposable)input2).Dispose(); } } 
-               {StreamWriter input3  = new StreamWriter("OpList.txt"  ,false); try{ foreach (var item in m_CCOMPlugin.ListOps                                                         ) { input3.WriteLine(item); } }finally{ if (input3 != null) ((IDisposable)input3).Dispose(); } } 
-               {StreamWriter input4  = new StreamWriter("LOpList.txt" ,false); try{ foreach (var item in m_CCOMPlugin.ListLockOps                                                     ) { input4.WriteLine(item); } }finally{ if (input4 != null) ((IDisposable)input4).Dispose(); } } 
-               using (StreamWriter input5 = new StreamWriter("PermsList.txt", false))
+		public void buttonsave_Click(object sender, EventArgs e)
+		{
+	using (StreamWriter immList   = new StreamWriter("ImmList.txt" ,false)) { foreach (var item in m_CCOMPlugin.ListImmunes    ) { immList.WriteLine (item); } } 
+	using (StreamWriter lImmList  = new StreamWriter("LImmList.txt",false)) { foreach (var item in m_CCOMPlugin.ListLockImmunes) { lImmList.WriteLine(item); } } 
+	using (StreamWriter opList    = new StreamWriter("OpList.txt"  ,false)) { foreach (var item in m_CCOMPlugin.ListOps        ) { opList.WriteLine  (item); } } 
+	using (StreamWriter lOpList   = new StreamWriter("LOpList.txt" ,false)) { foreach (var item in m_CCOMPlugin.ListLockOps    ) { lOpList.WriteLine (item); } } 
+               using (StreamWriter permsList = new StreamWriter("PermsList.txt", false))
                    foreach (var item in m_CCOMPlugin.ListOps)
                    {
                        UserInfo op = m_CCOMPlugin.GetUser(item);
-                       input5.Write(op.ScreenName);
+                       permsList.Write(op.ScreenName);
                        foreach (ICommandInfo command in op.Permissions)
-                           input5.Write(" " + command.Command);
-                       input5.WriteLine();
+                           permsList.Write(" " + command.Command);
+                       permsList.WriteLine();
                    }
 		}
 		
@@ -110,11 +112,11 @@ File.OpenRead("OpList.txt").Dispose();	File.OpenRead("LOpList.txt").Dispose();  
 				if (keypair.Value.LOp) listBoxLockOps.Items.Add(new ListItem(keypair.Value.ScreenName, keypair.Value));
 			}
 			
-			checkedlistBoxLockOps.Items.Clear();
+			checkedListBoxPerms.Items.Clear();
 			
 			foreach (var command in m_CCOMPlugin.m_Commands)
 			{
-				checkedlistBoxLockOps.Items.Add(new ListItem(command.Command, command));
+				checkedListBoxPerms.Items.Add(new ListItem(command.Command, command));
 			}
 			
 		}
@@ -126,19 +128,19 @@ File.OpenRead("OpList.txt").Dispose();	File.OpenRead("LOpList.txt").Dispose();  
 			// were.
 			var selop = (IUserInfo)((ListItem)listBoxOps.SelectedItem).Tag;
 
-			for (int i = 0; i < checkedlistBoxLockOps.Items.Count; i++)
+			for (int i = 0; i < checkedListBoxPerms.Items.Count; i++)
 			{
-				var command = (ICommandInfo)((ListItem)checkedlistBoxLockOps.Items[i]).Tag;
+				var command = (ICommandInfo)((ListItem)checkedListBoxPerms.Items[i]).Tag;
 				if(selop.Permissions.Contains(command))
 				{
 					// SetItemChecked raises ItemCheck. The new state already matches the op's
 					// permissions, so the handler adds nothing. For an unchecked box it calls
 					// Remove on a command the op lacks.
-					checkedlistBoxLockOps.SetItemChecked(i, true);
+					checkedListBoxPerms.SetItemChecked(i, true);
 				}
 				else
 				{
-					checkedlistBoxLockOps.SetItemChecked(i, false);
+					checkedListBoxPerms.SetItemChecked(i, false);
 				}
 			}
 			}catch(Exception ) { }
@@ -154,12 +156,12 @@ File.OpenRead("OpList.txt").Dispose();	File.OpenRead("LOpList.txt").Dispose();  
 		/// no op selected, the box toggles but no permission changes. The Contains test keeps a
 		/// command from being added twice.
 		/// </summary>
-		private void checkedlistBoxLockOps_ItemCheck(object sender, ItemCheckEventArgs e)
+		private void checkedListBoxPerms_ItemCheck(object sender, ItemCheckEventArgs e)
 		{
 			if (listBoxOps.SelectedItem != null)
 			{
 			var selop = (IUserInfo)((ListItem)listBoxOps.SelectedItem).Tag;
-			var command = (ICommandInfo)((ListItem)checkedlistBoxLockOps.Items[e.Index]).Tag;
+			var command = (ICommandInfo)((ListItem)checkedListBoxPerms.Items[e.Index]).Tag;
 			try {
 				if(e.NewValue == CheckState.Checked && !selop.Permissions.Contains(command))
 				{
@@ -181,7 +183,7 @@ File.OpenRead("OpList.txt").Dispose();	File.OpenRead("LOpList.txt").Dispose();  
 			}
 		}
 
-		private void checkedlistBoxLockOps_SelectedIndexChanged(object sender, EventArgs e)
+		private void checkedListBoxPerms_SelectedIndexChanged(object sender, EventArgs e)
 		{
 		}
 
@@ -296,13 +298,13 @@ File.OpenRead("OpList.txt").Dispose();	File.OpenRead("LOpList.txt").Dispose();  
             this.listBoxLockOps = new System.Windows.Forms.ListBox();
             this.textBoxAddOp = new System.Windows.Forms.TextBox();
             this.labelPerm = new System.Windows.Forms.Label();
-            this.checkedlistBoxLockOps = new System.Windows.Forms.CheckedListBox();
+            this.checkedListBoxPerms = new System.Windows.Forms.CheckedListBox();
             this.buttonDefaultPerms = new System.Windows.Forms.Button();
             this.textBoxAddLockOp = new System.Windows.Forms.TextBox();
             this.labelLockOps = new System.Windows.Forms.Label();
             this.buttonsave = new System.Windows.Forms.Button();
-            this.button1 = new System.Windows.Forms.Button();
-            this.button2 = new System.Windows.Forms.Button();
+            this.buttonLoad = new System.Windows.Forms.Button();
+            this.buttonSelectAllPerms = new System.Windows.Forms.Button();
             this.contextMenuStrip1.SuspendLayout();
             this.contextMenuStrip2.SuspendLayout();
             this.SuspendLayout();
@@ -383,16 +385,16 @@ File.OpenRead("OpList.txt").Dispose();	File.OpenRead("LOpList.txt").Dispose();  
             this.labelPerm.TabIndex = 4;
             this.labelPerm.Text = "Permissions";
             // 
-            // checkedlistBoxLockOps
+            // checkedListBoxPerms
             // 
-            this.checkedlistBoxLockOps.CheckOnClick = true;
-            this.checkedlistBoxLockOps.FormattingEnabled = true;
-            this.checkedlistBoxLockOps.Location = new System.Drawing.Point(139, 20);
-            this.checkedlistBoxLockOps.Name = "checkedlistBoxLockOps";
-            this.checkedlistBoxLockOps.Size = new System.Drawing.Size(136, 229);
-            this.checkedlistBoxLockOps.TabIndex = 6;
-            this.checkedlistBoxLockOps.SelectedIndexChanged += new System.EventHandler(this.checkedlistBoxLockOps_SelectedIndexChanged);
-            this.checkedlistBoxLockOps.ItemCheck += new System.Windows.Forms.ItemCheckEventHandler(this.checkedlistBoxLockOps_ItemCheck);
+            this.checkedListBoxPerms.CheckOnClick = true;
+            this.checkedListBoxPerms.FormattingEnabled = true;
+            this.checkedListBoxPerms.Location = new System.Drawing.Point(139, 20);
+            this.checkedListBoxPerms.Name = "checkedListBoxPerms";
+            this.checkedListBoxPerms.Size = new System.Drawing.Size(136, 229);
+            this.checkedListBoxPerms.TabIndex = 6;
+            this.checkedListBoxPerms.SelectedIndexChanged += new System.EventHandler(this.checkedListBoxPerms_SelectedIndexChanged);
+            this.checkedListBoxPerms.ItemCheck += new System.Windows.Forms.ItemCheckEventHandler(this.checkedListBoxPerms_ItemCheck);
             // 
             // buttonDefaultPerms
             // 
@@ -432,31 +434,31 @@ File.OpenRead("OpList.txt").Dispose();	File.OpenRead("LOpList.txt").Dispose();  
             this.buttonsave.UseVisualStyleBackColor = true;
             this.buttonsave.Click += new System.EventHandler(this.buttonsave_Click);
             // 
-            // button1
+            // buttonLoad
             // 
-            this.button1.Location = new System.Drawing.Point(330, 6);
-            this.button1.Name = "button1";
-            this.button1.Size = new System.Drawing.Size(95, 21);
-            this.button1.TabIndex = 10;
-            this.button1.Text = "Load All Settings";
-            this.button1.UseVisualStyleBackColor = true;
-            this.button1.Click += new System.EventHandler(this.button1_Click);
+            this.buttonLoad.Location = new System.Drawing.Point(330, 6);
+            this.buttonLoad.Name = "buttonLoad";
+            this.buttonLoad.Size = new System.Drawing.Size(95, 21);
+            this.buttonLoad.TabIndex = 10;
+            this.buttonLoad.Text = "Load All Settings";
+            this.buttonLoad.UseVisualStyleBackColor = true;
+            this.buttonLoad.Click += new System.EventHandler(this.buttonLoad_Click);
             // 
-            // button2
+            // buttonSelectAllPerms
             // 
-            this.button2.Font = new System.Drawing.Font("Microsoft Sans Serif", 6.75F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
-            this.button2.Location = new System.Drawing.Point(204, 1);
-            this.button2.Name = "button2";
-            this.button2.Size = new System.Drawing.Size(54, 18);
-            this.button2.TabIndex = 10;
-            this.button2.Text = "Select All Perms";
-            this.button2.UseVisualStyleBackColor = true;
-            this.button2.Click += new System.EventHandler(this.button2_Click);
+            this.buttonSelectAllPerms.Font = new System.Drawing.Font("Microsoft Sans Serif", 6.75F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
+            this.buttonSelectAllPerms.Location = new System.Drawing.Point(204, 1);
+            this.buttonSelectAllPerms.Name = "buttonSelectAllPerms";
+            this.buttonSelectAllPerms.Size = new System.Drawing.Size(54, 18);
+            this.buttonSelectAllPerms.TabIndex = 10;
+            this.buttonSelectAllPerms.Text = "Select All Perms";
+            this.buttonSelectAllPerms.UseVisualStyleBackColor = true;
+            this.buttonSelectAllPerms.Click += new System.EventHandler(this.buttonSelectAllPerms_Click);
             // 
             // PanelOps
             // 
             this.AutoScaleDimensions = new System.Drawing.SizeF(6F, 13F);
-            this.Controls.Add(this.button2);
+            this.Controls.Add(this.buttonSelectAllPerms);
             this.Controls.Add(this.listBoxOps);
             this.Controls.Add(this.textBoxAddLockOp);
             this.Controls.Add(this.labelLockOps);
@@ -465,9 +467,9 @@ File.OpenRead("OpList.txt").Dispose();	File.OpenRead("LOpList.txt").Dispose();  
             this.Controls.Add(this.labelOps);
             this.Controls.Add(this.listBoxLockOps);
             this.Controls.Add(this.buttonsave);
-            this.Controls.Add(this.checkedlistBoxLockOps);
+            this.Controls.Add(this.checkedListBoxPerms);
             this.Controls.Add(this.buttonDefaultPerms);
-            this.Controls.Add(this.button1);
+            this.Controls.Add(this.buttonLoad);
             this.Name = "PanelOps";
             this.contextMenuStrip1.ResumeLayout(false);
             this.contextMenuStrip2.ResumeLayout(false);
