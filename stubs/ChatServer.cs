@@ -1,6 +1,6 @@
 // Stand-in for the OSCAR chat service, which can't be had: a small server on loopback that
 // plays the sign-on (0x17), service setup (0x01), room creation (0x0D) and rooms (0x0E) for the
-// client in 004_Oscar5Plugin, as that client sends and parses them. Any screen name signs on; its
+// client in Oscar5Plugin, as that client sends and parses them. Any screen name signs on; its
 // first password is its password from then on, and another one is refused (error code 5). The
 // first to join a room owns it; only the owner's ban, unban, kick and close are done
 // (0x0E/0x31..0x34, answered by 0x0E/0x01 with code 0, or 13 when refused).
