@@ -5,7 +5,7 @@ using Xunit;
 namespace Lighthouse.Tests
 {
     /// <summary>
-    /// SimpleAutoban's and TestPlugin's jobs, from the room.
+    /// What SimpleAutoban and TestPlugin do, from the room.
     /// </summary>
     public class PluginTests
     {
